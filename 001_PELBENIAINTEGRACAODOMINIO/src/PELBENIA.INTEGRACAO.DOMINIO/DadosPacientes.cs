@@ -1,0 +1,11 @@
+using System;
+using System.Xml.Serialization;
+
+namespace SYDALOR
+{
+  [Serializable]
+  public class DadosPacientes
+  {
+    public Paciente Paciente { get; set; }
+  }
+}
