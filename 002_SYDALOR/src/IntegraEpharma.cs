@@ -7,9 +7,7 @@ using System.Xml.Serialization;
 using System.Web;
 using System.Xml;
 using System.Net;
-using SOLVANIA.COMMON;
 using System.Data;
-using BASE;
 using SYDALOR.DOMINIO;
 using KraftSalesBusiness;
 

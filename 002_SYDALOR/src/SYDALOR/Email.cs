@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Mail;
 using System.Net;
 using System.Web.Configuration;
-using DatabaseAccessLib;
+using DataBaseAccessLib;
 using SYDALOR;
 
 namespace CYDANO

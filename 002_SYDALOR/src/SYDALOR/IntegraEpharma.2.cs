@@ -2,11 +2,10 @@ using System;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Web;
-using JalleNixBusiness;
 using System.Net;
 using System.IO;
 using SYDALOR.Entity;
-using SYDALOR.Dominio;
+using SYDALOR.DOMINIO;
 namespace SYDALOR
 {
     public partial class IntegraEpharma

@@ -305,7 +305,7 @@ namespace SYDALOR
                 {
                     if (nodes[j].ChildNodes[0].Name.Equals("Retorno"))
                     {
-                        DOMINIO.RetornoMensagem objRetornoMensagem = (DOMINIO.RetornoMensagem)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodes[j].InnerXml.ToString(), typeof(RetornoMensagem));
+                        RetornoMensagem objRetornoMensagem = (RetornoMensagem)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodes[j].InnerXml.ToString(), typeof(RetornoMensagem));
                         throw new Exception(objRetornoMensagem.Mensagem);
                     }
 
