@@ -1,5 +1,4 @@
 using SYDALOR.DOMINIO;
-using JalleNixBusiness;
 using JALLENIX.DATAENTITIES;
 using System;
 using System.Collections.Generic;
@@ -468,5 +467,123 @@ namespace SYDALOR
 
         public string xmlEnvio { get; set; }
         public string xmlRetorno { get; set; }
+    }
+
+    [Serializable]
+    [XmlRoot(ElementName = "Epharma", Namespace = "http://xsd.epharma.com.br/autorizador")]
+    public class IntegraEpharmaInicializacao : IntegraEpharmaEntity
+    {
+        public string xmlResposta { get; set; }
+    }
+
+    [Serializable]
+    public class IntegraEpharmaSolicitacaoAutorizacao : IntegraEpharmaEntity
+    {
+        [XmlElement(ElementName = "NumeroCartao")]
+        public string NumeroCartao { get; set; }
+
+        [XmlElement(ElementName = "CodigoProcessamento")]
+        public string CodigoProcessamento { get; set; }
+
+        [XmlElement(ElementName = "CodigoConvenioSaude")]
+        public string CodigoConvenioSaude { get; set; }
+
+        [XmlElement(ElementName = "TipoConvenio")]
+        public string TipoConvenio { get; set; }
+
+        [XmlElement(ElementName = "CodigoControle")]
+        public string CodigoControle { get; set; }
+
+        [XmlElement(ElementName = "CodigoRedePBMS")]
+        public string CodigoRedePBMS { get; set; }
+
+        [XmlElement(ElementName = "VersaoLayout")]
+        public string VersaoLayout { get; set; }
+
+        [XmlElement(ElementName = "InformacaoConsultaReceita")]
+        public InformacaoConsultaReceita InformacaoConsultaReceita { get; set; }
+
+        [XmlElement(ElementName = "InformacoesMedicamentos")]
+        public InformacoesMedicamentos InformacoesMedicamentos { get; set; }
+    }
+
+    [Serializable]
+    public class IntegraEpharmaSolicitacaoAutorizacaoDependente : IntegraEpharmaSolicitacaoAutorizacao
+    {
+        [XmlElement(ElementName = "DadosPacientes")]
+        public DadosPacientes DadosPacientes { get; set; }
+    }
+
+    [Serializable]
+    public class IntegraEpharmaSolicitacaoAutorizacaoDelivery : IntegraEpharmaSolicitacaoAutorizacao
+    {
+        [XmlElement(ElementName = "NumeroPedido")]
+        public string NumeroPedido { get; set; }
+    }
+
+    [Serializable]
+    [XmlRoot(ElementName = "Epharma", Namespace = "http://xsd.epharma.com.br/autorizador")]
+    public class IntegraEpharmaSolicitacaoAutorizacaoResponse : IntegraEpharmaEntity
+    {
+        [XmlElement(ElementName = "NumeroCartao")]
+        public string NumeroCartao { get; set; }
+
+        [XmlElement(ElementName = "CodigoResposta")]
+        public string CodigoResposta { get; set; }
+
+        [XmlElement(ElementName = "NSUHost")]
+        public string NSUHost { get; set; }
+
+        [XmlElement(ElementName = "InformacoesMedicamentos", Namespace = "http://xsd.epharma.com.br/autorizador")]
+        public InformacoesMedicamentosResponse InformacoesMedicamentos { get; set; }
+
+        public string xmlEnvio { get; set; }
+        public string xmlRetorno { get; set; }
+    }
+
+    [Serializable]
+    public class IntegraEpharmaVenda : IntegraEpharmaEntity
+    {
+        public string CodigoProcessamento { get; set; }
+        public string TipoConvenio { get; set; }
+        public string TipoDocFiscal { get; set; }
+        public string CodigoControle { get; set; }
+        public string CodigoRedePBMS { get; set; }
+        public string VersaoLayout { get; set; }
+        public List<NSUHosts> NSUHosts { get; set; }
+        public InformacaoFiscal InformacaoFiscal { get; set; }
+        public int pedidoId { get; set; }
+        public int NumeroPedido { get; set; }
+        public string estabelecimentoId { get; set; }
+    }
+
+    [Serializable]
+    [XmlRoot(ElementName = "Epharma", Namespace = "http://xsd.epharma.com.br/autorizador")]
+    public class IntegraEpharmaVendaResponse : IntegraEpharmaEntity
+    {
+        [XmlElement(ElementName = "CodigoResposta")]
+        public string CodigoResposta { get; set; }
+
+        [XmlElement(ElementName = "NSUHost")]
+        public string NSUHost { get; set; }
+
+        public int pedidoId { get; set; }
+        public string xmlEnvio { get; set; }
+        public string xmlRetorno { get; set; }
+    }
+
+    [Serializable]
+    public class IntegraEpharmaAtualizaPedido : IntegraEpharmaEntity
+    {
+        public string NumeroPedido { get; set; }
+        public string NumeroAutorizacao { get; set; }
+        public string Cnpj { get; set; }
+        public int CodigoOcorrencia { get; set; }
+        public int TipoServico { get; set; }
+        public string NumeroServico { get; set; }
+        public DateTime DataPostagem { get; set; }
+        public DateTime DataEntrega { get; set; }
+        public string DescricaoEntrega { get; set; }
+        public string Observacao { get; set; }
     }
 }

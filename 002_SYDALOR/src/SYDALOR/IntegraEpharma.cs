@@ -90,6 +90,7 @@ namespace SYDALOR
             this.oConsultaAutorizacaoResponse = new IntegraEpharmaConsultaAutorizacaoResponse();
             this.oVendaResponse = new IntegraEpharmaVendaResponse();
             this.oFechamentoResponse = new IntegraEpharmaFechamentoResponse();
+            this.oArquivo = new Arquivo();
         }
 
         public Pedidos ListaPedido(string Login, string Senha, string CNPJ)
