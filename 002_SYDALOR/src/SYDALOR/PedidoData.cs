@@ -38,6 +38,10 @@ namespace SYDALOR
         public string pedidoStatus { get; set; }
         public Boolean pedidoEPharmaCancelado { get; set; }
         public DateTime pedidoEPharmaCanceladoData { get; set; }
+        public Boolean pedidoFinalizado { get; set; }
+        public DateTime pedidoFinalizadoData { get; set; }
+        public Boolean pedidoCancelado { get; set; }
+        public DateTime pedidoCanceladoData { get; set; }
         public Boolean IntegracaoEPharmaErroVenda { get; set; }
 
         public DateTime dtInicio { get; set; }
@@ -866,7 +870,7 @@ FROM ksPedidoEpharma PJ WITH(NOLOCK)  WHERE 1=1  {0} {1} "
                                                 estabelecimentoIdNF
                                                 FROM   KsPedidoItem PdItm  WITH (NOLOCK)
                                                 WHERE  PdItm.pedidoId = PED.pedidoId))
-                            WHERE	pedidoId =@pedidoId";
+                            WHERE	PED.pedidoId =@pedidoId";
 
                 DataTable dt = dba.getDataTable(Query, this);
 

@@ -1685,6 +1685,8 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
             DataBaseAccess db = new DataBaseAccess();
             try
             {
+                if (!db.open())
+                    throw new Exception(db.LastMessage);
                 string stQuery = @"
                             SELECT	clienteId, 
 		                            tipoEnderecoId,
@@ -1714,6 +1716,10 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
             {
 
                 throw e;
+            }
+            finally
+            {
+                db.close();
             }
         }
 

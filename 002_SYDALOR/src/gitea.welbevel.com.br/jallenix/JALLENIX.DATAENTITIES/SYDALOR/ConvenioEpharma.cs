@@ -137,8 +137,8 @@ namespace SYDALOR
             try
             {
 
-                JALLENIX.DATAENTITIES.Utility.Utility.SetStringToUpper(this);
-                using (sqlConnection = new System.Data.SqlClient.SqlConnection(JALLENIX.DATAENTITIES.Utility.Utility.CONNECTIONSTRING))
+                Util.SetStringToUpper(this);
+                using (sqlConnection = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["defaultConnection"].ConnectionString))
                 {
                     sqlConnection.Open();
                     trans = sqlConnection.BeginTransaction();
