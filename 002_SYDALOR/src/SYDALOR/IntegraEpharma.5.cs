@@ -136,7 +136,7 @@ namespace SYDALOR
 
             var pluralization = PluralizationService.CreateService(CultureInfo.CreateSpecificCulture("en-us"));
 
-            node.Elements().AsParallel().ForAll(gn =>
+            node.Elements().ToList().ForEach(gn =>
             {
 
                 var useList = gn.HasElements && ((gn.Elements().Count() > 1 &&
@@ -152,7 +152,7 @@ namespace SYDALOR
 
                 var values = new List<object>();
 
-                gns.AsParallel().ForAll(i => { values.Add(i.HasElements ? (dynamic)getXMLToObject(null, i) : (dynamic)i.Value.Trim()); });
+                gns.ForEach(i => { values.Add(i.HasElements ? (dynamic)getXMLToObject(null, i) : (dynamic)i.Value.Trim()); });
 
 
                 result[gn.Name.LocalName] = useList ?
