@@ -477,32 +477,8 @@ namespace SYDALOR
     }
 
     [Serializable]
-    public class IntegraEpharmaSolicitacaoAutorizacao : IntegraEpharmaEntity
+    public class IntegraEpharmaSolicitacaoAutorizacao : IntegraEpharmaConsultaAutorizacao
     {
-        [XmlElement(ElementName = "NumeroCartao")]
-        public string NumeroCartao { get; set; }
-
-        [XmlElement(ElementName = "CodigoProcessamento")]
-        public string CodigoProcessamento { get; set; }
-
-        [XmlElement(ElementName = "CodigoConvenioSaude")]
-        public string CodigoConvenioSaude { get; set; }
-
-        [XmlElement(ElementName = "TipoConvenio")]
-        public string TipoConvenio { get; set; }
-
-        [XmlElement(ElementName = "CodigoControle")]
-        public string CodigoControle { get; set; }
-
-        [XmlElement(ElementName = "CodigoRedePBMS")]
-        public string CodigoRedePBMS { get; set; }
-
-        [XmlElement(ElementName = "VersaoLayout")]
-        public string VersaoLayout { get; set; }
-
-        [XmlElement(ElementName = "InformacaoConsultaReceita")]
-        public InformacaoConsultaReceita InformacaoConsultaReceita { get; set; }
-
         [XmlElement(ElementName = "InformacoesMedicamentos")]
         public InformacoesMedicamentos InformacoesMedicamentos { get; set; }
     }
@@ -542,16 +518,9 @@ namespace SYDALOR
     }
 
     [Serializable]
-    public class IntegraEpharmaVenda : IntegraEpharmaEntity
+    public class IntegraEpharmaVenda : IntegraEpharmaCancelamentoVenda
     {
-        public string CodigoProcessamento { get; set; }
-        public string TipoConvenio { get; set; }
-        public string TipoDocFiscal { get; set; }
-        public string CodigoControle { get; set; }
-        public string CodigoRedePBMS { get; set; }
-        public string VersaoLayout { get; set; }
         public List<NSUHosts> NSUHosts { get; set; }
-        public InformacaoFiscal InformacaoFiscal { get; set; }
         public int pedidoId { get; set; }
         public int NumeroPedido { get; set; }
         public string estabelecimentoId { get; set; }
@@ -559,17 +528,9 @@ namespace SYDALOR
 
     [Serializable]
     [XmlRoot(ElementName = "Epharma", Namespace = "http://xsd.epharma.com.br/autorizador")]
-    public class IntegraEpharmaVendaResponse : IntegraEpharmaEntity
+    public class IntegraEpharmaVendaResponse : IntegraEpharmaCancelamentoVendaResponse
     {
-        [XmlElement(ElementName = "CodigoResposta")]
-        public string CodigoResposta { get; set; }
-
-        [XmlElement(ElementName = "NSUHost")]
-        public string NSUHost { get; set; }
-
         public int pedidoId { get; set; }
-        public string xmlEnvio { get; set; }
-        public string xmlRetorno { get; set; }
     }
 
     [Serializable]
