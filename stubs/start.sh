@@ -8,7 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 run=${SYDALOR_RUN:-/tmp/sydalor-run}
 bash stubs/stop.sh 2>/dev/null || true
-rm -rf "$run" && mkdir -p "$run/mail"
+rm -rf "$run" && mkdir -p "$run"   # aiosmtpd creates the Maildir itself
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll --port 14333 --db "$run/sydalor.db" \
   --schema 002_SYDALOR/src/SYDALOR/Database/schema.sql > "$run/sqlserver.log" 2>&1 &
 echo $! > "$run/pids"
