@@ -54,8 +54,7 @@ namespace SYDALOR.Tests
         {
             Assert.NotNull(dt);
             DataRow[] r = filtro == null ? dt.Select() : dt.Select(filtro);
-            Assert.Equal(1, r.Length);
-            return r[0];
+            return Assert.Single(r);
         }
 
         public static int Conta(DataTable dt, string filtro)
