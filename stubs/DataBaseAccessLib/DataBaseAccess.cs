@@ -144,14 +144,6 @@ namespace DataBaseAccessLib
         {
             Type tipo = Nullable.GetUnderlyingType(destino) ?? destino;
             if (tipo.IsInstanceOfType(valor)) return valor;
-            if (tipo.IsEnum)
-                return valor is string ? Enum.Parse(tipo, (string)valor, true) : Enum.ToObject(tipo, Convert.ChangeType(valor, Enum.GetUnderlyingType(tipo), CultureInfo.InvariantCulture));
-            if (tipo == typeof(bool) && valor is string)
-            {
-                string s = ((string)valor).Trim();
-                return s == "1" || s.Equals("S", StringComparison.OrdinalIgnoreCase) || s.Equals("true", StringComparison.OrdinalIgnoreCase);
-            }
-            if (tipo == typeof(Guid)) return valor is byte[] ? new Guid((byte[])valor) : new Guid(valor.ToString());
             if (valor is string && tipo != typeof(string)) valor = ((string)valor).Trim();
             return Convert.ChangeType(valor, tipo, CultureInfo.InvariantCulture);
         }

@@ -1,5 +1,5 @@
 // Substituto da classe SQLAutomator da DataBaseAccessLib do fabricante (não está neste repositório).
-// As classes de dados só a constroem (objeto, tabela, chave e até dois argumentos a mais): guarda os valores.
+// As classes de dados só a constroem (objeto, tabela, chave e até dois argumentos a mais); nenhum outro membro é chamado.
 using System;
 
 namespace DataBaseAccessLib
@@ -7,23 +7,8 @@ namespace DataBaseAccessLib
     [Serializable]
     public class SQLAutomator
     {
-        public object Objeto { get; private set; }
-        public string Tabela { get; private set; }
-        public string Chave { get; private set; }
-        public object[] Opcoes { get; private set; }
-
-        /// <summary>Para serializadores (XmlSerializer, BinaryFormatter) das classes que têm o campo sa.</summary>
-        public SQLAutomator() { Opcoes = new object[0]; }
-
-        public SQLAutomator(object objeto, string tabela, string chave) : this(objeto, tabela, chave, new object[0]) { }
-
-        public SQLAutomator(object objeto, string tabela, string chave, object opcao) : this(objeto, tabela, chave, new[] { opcao }) { }
-
-        public SQLAutomator(object objeto, string tabela, string chave, object opcao, object opcao2) : this(objeto, tabela, chave, new[] { opcao, opcao2 }) { }
-
-        private SQLAutomator(object objeto, string tabela, string chave, object[] opcoes)
+        public SQLAutomator(object objeto, string tabela, string chave, object opcao = null, object opcao2 = null)
         {
-            Objeto = objeto; Tabela = tabela; Chave = chave; Opcoes = opcoes;
         }
     }
 }
