@@ -625,9 +625,11 @@ namespace SYDALOR.Tests
         public void GravaAquivo_acrescenta_ao_arquivo_do_dia_das_chaves_TRACK()
         {
             new IntegraEpharma().GravaAquivo("marca 7119");
-            string arquivo = string.Format(IntegraEpharma.TRACK, DateTime.Now.ToString("dd-MM-yyyy"));
-            Assert.StartsWith(ConfigurationManager.AppSettings["TRACK"], arquivo);
-            Assert.Contains("Json: [marca 7119]", File.ReadAllText(arquivo));
+            new IntegraEpharma().GravaAquivo("marca 7119 segunda");
+            string dia = DateTime.Now.ToString("dd-MM-yyyy");
+            string texto = File.ReadAllText(Path.Combine(ConfigurationManager.AppSettings["TRACK"], dia, "Track_" + dia + ".txt"));
+            Assert.Contains("Json: [marca 7119]", texto);
+            Assert.Contains("Json: [marca 7119 segunda]", texto);
         }
     }
 
