@@ -31,8 +31,6 @@ public sealed class Session : ITranslationContext
     public int Spid { get; set; }
     public bool NoCount, FmtOnly;
     public object ScopeIdentity { get; set; }
-    public object Identity { get; set; }
-    public long RowCount { get; set; }
     public int TranCount { get; set; }
     public long TranId;
     public string BulkTable; public bool BulkKeepNulls;
@@ -70,9 +68,8 @@ public sealed class Db
         {
             var s = new Session { Db = this, Spid = 1 };
             var w = new TdsWriter();
-            string text = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(schemaPath), @"(?im)^\s*GO\s*$", ";");
             Exec("BEGIN");
-            RunBatch(s, text, w, false);
+            RunBatch(s, File.ReadAllText(schemaPath), w, false);
             if (w.ErrorText != null) { Exec("ROLLBACK"); throw new Exception("schema " + schemaPath + ": " + w.ErrorText); }
             Exec("COMMIT");
             LoadSchema();
@@ -181,8 +178,6 @@ public sealed class Db
         if (raw.Contains("no such column:")) return (207, "Invalid column name '" + Tail("no such column:") + "'.");
         if (raw.Contains("ambiguous column name:")) return (209, "Ambiguous column name '" + Tail("ambiguous column name:") + "'.");
         if (raw.Contains("UNIQUE constraint failed")) return (2627, "Violation of PRIMARY KEY or UNIQUE KEY constraint (" + raw + "). Cannot insert duplicate key.");
-        if (raw.Contains("NOT NULL constraint failed")) return (515, "Cannot insert the value NULL into column '" + Tail("NOT NULL constraint failed:") + "'; column does not allow nulls.");
-        if (raw.Contains("FOREIGN KEY constraint failed")) return (547, "The statement conflicted with a FOREIGN KEY constraint.");
         if (raw.Contains("syntax error") || raw.Contains("incomplete input")) return (102, "Incorrect syntax (stand-in, SQLite said: " + raw + ").");
         return (50000, "Stand-in SQL error (SQLite said: " + raw + ").");
     }
@@ -200,15 +195,7 @@ public sealed class Db
                     if (k2 == "NOCOUNT") s.NoCount = on; else if (k2 == "FMTONLY") s.FmtOnly = on;
                     return;   // SET ANSI_NULLS, TRANSACTION ISOLATION LEVEL, TEXTSIZE, ...: accepted, nothing to do
                 }
-            case "BEGIN":
-                if (k2 is "TRAN" or "TRANSACTION") { Begin(s, w); return; }
-                throw new SqlError(50000, "BEGIN ... END blocks are not supported by the stand-in.");
-            case "COMMIT": Commit(s, w); return;
-            case "ROLLBACK": Rollback(s, w); return;
-            case "PRINT": case "USE": return;
             case "EXEC": case "EXECUTE": Exec(s, st, w, done); return;
-            case "DECLARE": case "IF": case "WHILE": case "SAVE": case "MERGE":
-                throw new SqlError(50000, k + " is not supported by the stand-in.");
             case "INSERT" when k2 == "BULK":
                 {
                     int g = st.FindIndex(x => x.IsGroup);
@@ -218,17 +205,10 @@ public sealed class Db
                     w.Done(done, 0x01, 0xC3, 0);
                     return;
                 }
-            case "CREATE": case "DROP": case "ALTER":
-                {
-                    var after = new List<string>();
-                    string sql = k == "CREATE" && k2 == "TABLE" ? Tsql.CreateTable(st, s, after) : Tsql.OtherDdl(st, s);
-                    Run(s, sql, w, done, k, st);
-                    foreach (var a in after) Exec(a);
-                    LoadSchema();
-                    return;
-                }
-            case "TRUNCATE":
-                Run(s, "DELETE FROM " + Tsql.Translate(st.Skip(2).ToList(), s), w, done, "DELETE", st); return;
+            case "CREATE" when k2 == "TABLE":
+                Run(s, Tsql.CreateTable(st, s), w, done, k, st);
+                LoadSchema();
+                return;
         }
         Run(s, Tsql.Translate(st, s), w, done, k, st);
     }
@@ -269,8 +249,7 @@ public sealed class Db
 
     void Run(Session s, string sql, TdsWriter w, byte done, string kind, List<Node> st)
     {
-        if (kind is "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "DROP" or "ALTER"
-            || (kind == "WITH" && st.Any(x => x.Is("INSERT") || x.Is("UPDATE") || x.Is("DELETE")))) WaitForWriteTurn(s);
+        if (kind is "INSERT" or "UPDATE" or "DELETE" or "CREATE") WaitForWriteTurn(s);
         if (Log) Console.Error.WriteLine("   -> " + sql);
         using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
@@ -283,19 +262,17 @@ public sealed class Db
                 while (r.Read()) { var v = new object[r.FieldCount]; r.GetValues(v); rows.Add(v); }
             var rs = Describe(sql, r, rows);
             w.Result(rs, !s.FmtOnly);
-            s.RowCount = rs.Rows.Count;
             w.Done(done, (ushort)(s.NoCount ? 0x01 : 0x11), 0xC1, rs.Rows.Count);
             return;
         }
         r.Close();
         int n = Math.Max(0, r.RecordsAffected);
-        s.RowCount = n;
         ushort cur = kind switch { "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         if (kind == "INSERT" && n > 0)
         {
             int i = 1; while (i < st.Count && (st[i].Is("INTO") || st[i].Is("dbo") || (st[i].IsName && i + 1 < st.Count && st[i + 1].K == TK.Dot) || st[i].K == TK.Dot)) i++;
             if (i < st.Count && st[i].IsName && tables.TryGetValue(st[i].T, out var t) && t.Identity != null)
-                s.ScopeIdentity = s.Identity = raw.sqlite3_last_insert_rowid(conn.Handle);
+                s.ScopeIdentity = raw.sqlite3_last_insert_rowid(conn.Handle);
         }
         if (cur != 0) w.Done(done, (ushort)(s.NoCount ? 0x01 : 0x11), cur, n);
         else w.Done(done, 0x01, 0, 0);
@@ -478,7 +455,7 @@ public sealed class Db
         w?.EnvChange(type, Array.Empty<byte>(), BitConverter.GetBytes(s.TranId));
     }
 
-    /// <summary>A transaction manager request or a T-SQL transaction statement, with its final DONE.</summary>
+    /// <summary>A transaction manager request, with its final DONE.</summary>
     public void Transaction(Session s, int request, TdsWriter w)
     {
         try

@@ -27,10 +27,7 @@ public sealed class SqlError : Exception
 public interface ITranslationContext
 {
     object ScopeIdentity { get; }   // long or null
-    object Identity { get; }
-    long RowCount { get; }
     int TranCount { get; }
-    int Spid { get; }
     string ParamName(string name);                 // declared spelling of @name, or null when undeclared
     bool ParamIsString(string name);
     bool? ColumnIsText(string column);             // true: text in every table that has it; false: never text; null: unknown or mixed
@@ -42,8 +39,7 @@ public static class Tsql
     { "NOLOCK", "READUNCOMMITTED", "ROWLOCK", "UPDLOCK", "HOLDLOCK", "READPAST", "PAGLOCK", "TABLOCK", "TABLOCKX",
       "XLOCK", "NOWAIT", "READCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE" };
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase)
-    { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "EXEC", "EXECUTE", "BEGIN", "COMMIT", "ROLLBACK", "SAVE", "DECLARE",
-      "CREATE", "DROP", "ALTER", "TRUNCATE", "PRINT", "USE", "IF", "WITH", "GO" };
+    { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "EXEC", "EXECUTE", "CREATE" };
     static readonly HashSet<string> TextTypes = new(StringComparer.OrdinalIgnoreCase)
     { "VARCHAR", "NVARCHAR", "CHAR", "NCHAR", "TEXT", "NTEXT", "SYSNAME", "UNIQUEIDENTIFIER", "XML" };
     static readonly HashSet<string> StringFuncs = new(StringComparer.OrdinalIgnoreCase)
@@ -148,19 +144,11 @@ public static class Tsql
             if (nd.K == TK.Semi && !nd.IsGroup) { Flush(); continue; }
             if (cur.Count > 0 && !nd.IsGroup && nd.K == TK.Word && Starters.Contains(nd.T))
             {
-                string kind = cur[0].T.ToUpperInvariant(); var prev = cur[^1];
+                string kind = cur[0].T.ToUpperInvariant();
                 bool split = true;
                 string w = nd.T.ToUpperInvariant();
-                if (w == "SELECT" && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))) split = false;
-                else if (w == "SELECT" && kind == "INSERT" && !insertHasSource) { split = false; insertHasSource = true; }
+                if (w == "SELECT" && kind == "INSERT" && !insertHasSource) { split = false; insertHasSource = true; }
                 else if (w == "SET" && kind == "UPDATE" && !updateHasSet) { split = false; updateHasSet = true; }
-                else if ((w == "EXEC" || w == "EXECUTE") && kind == "INSERT" && !insertHasSource) { split = false; insertHasSource = true; }
-                else if (w == "WITH" && (kind == "INSERT" && !insertHasSource)) split = false;
-                else if ((w == "INSERT" || w == "UPDATE" || w == "DELETE") && kind == "WITH") split = false;
-                else if ((w == "SELECT") && kind == "WITH" && !cur.Any(x => x.Is("SELECT"))) split = false;
-                else if (kind == "BEGIN" || kind == "COMMIT" || kind == "ROLLBACK" || kind == "SAVE")
-                    split = !(cur.Count == 1 && (w == "TRAN" || w == "TRANSACTION"));
-                else if (w == "WITH" && i + 1 < all.Count && all[i + 1].IsGroup) split = false;   // WITH (options), not a CTE
                 if (split) Flush();
             }
             if (nd.Is("VALUES") && cur.Count > 0 && cur[0].Is("INSERT")) insertHasSource = true;
@@ -170,7 +158,7 @@ public static class Tsql
         return res;
         void Flush()
         {
-            if (cur.Count > 0 && !(cur.Count == 1 && cur[0].Is("GO"))) res.Add(cur);
+            if (cur.Count > 0) res.Add(cur);
             cur = new List<Node>(); insertHasSource = false; updateHasSet = false;
         }
     }
@@ -198,7 +186,6 @@ public static class Tsql
                 var a = list[j + 1];
                 string n = a.IsGroup && a.Kids.Count == 1 ? Scalar(a.Kids[0], ctx) : a.K == TK.Num ? a.T : null;
                 if (n == null) throw new SqlError(102, "Incorrect syntax near 'TOP'.");
-                if (j + 2 < list.Count && list[j + 2].Is("PERCENT")) throw new SqlError(50000, "TOP n PERCENT is not supported by the stand-in.");
                 list.RemoveRange(j, 2); limit = n;
             }
         }
@@ -224,8 +211,7 @@ public static class Tsql
             // words
             string u = nd.T.ToUpperInvariant();
             if (u == "DBO" && next != null && next.K == TK.Dot) { i++; continue; }
-            if (next != null && next.IsGroup && Function(u, nd, next, list, ref i, ctx, sb)) continue;
-            if (u == "CURRENT_TIMESTAMP") { Sp(sb); sb.Append(DateExpr(list, ref i, null)); continue; }
+            if (next != null && next.IsGroup && Function(u, next, list, ref i, ctx, sb)) continue;
             Sp(sb); sb.Append(nd.T);
         }
         if (limit != null) sb.Append(" LIMIT ").Append(limit);
@@ -248,21 +234,7 @@ public static class Tsql
 
     static string Variable(string v, ITranslationContext ctx)
     {
-        if (v.StartsWith("@@"))
-        {
-            switch (v.ToUpperInvariant())
-            {
-                case "@@IDENTITY": return Lit(ctx.Identity);
-                case "@@ROWCOUNT": return ctx.RowCount.ToString(CultureInfo.InvariantCulture);
-                case "@@TRANCOUNT": return ctx.TranCount.ToString(CultureInfo.InvariantCulture);
-                case "@@SPID": return ctx.Spid.ToString(CultureInfo.InvariantCulture);
-                case "@@ERROR": return "0";
-                case "@@VERSION": return "'Microsoft SQL Server stand-in (SQLite) for SYDALOR tests'";
-                case "@@SERVERNAME": return "'localhost'";
-                case "@@LANGUAGE": return "'us_english'";
-                default: throw new SqlError(137, "Must declare the scalar variable \"" + v + "\".");
-            }
-        }
+        if (v.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase)) return ctx.TranCount.ToString(CultureInfo.InvariantCulture);
         return ctx.ParamName(v) ?? throw new SqlError(137, "Must declare the scalar variable \"" + v + "\".");
     }
 
@@ -280,82 +252,34 @@ public static class Tsql
         return mod == null ? Now : "strftime('%Y-%m-%d %H:%M:%f','now','localtime'," + mod + ")";
     }
 
-    static bool Function(string u, Node nd, Node grp, List<Node> list, ref int i, ITranslationContext ctx, StringBuilder sb)
+    static bool Function(string u, Node grp, List<Node> list, ref int i, ITranslationContext ctx, StringBuilder sb)
     {
-        var a = Args(grp.Kids); bool empty = grp.Kids.Count == 0;
-        string s = null;
+        bool empty = grp.Kids.Count == 0;
+        string s;
         switch (u)
         {
-            case "GETDATE": case "SYSDATETIME": case "CURRENT_TIMESTAMP":
+            case "GETDATE":
                 if (!empty) return false; i++; Sp(sb); sb.Append(DateExpr(list, ref i, null)); return true;
-            case "GETUTCDATE": case "SYSUTCDATETIME":
-                if (!empty) return false; i++; Sp(sb); sb.Append(DateExpr(list, ref i, null).Replace("'localtime'", "'utc'").Replace(",'utc'", "")); return true;
             case "SCOPE_IDENTITY": if (!empty) return false; s = Lit(ctx.ScopeIdentity); break;
-            case "ISNULL": s = "IFNULL(" + Sub(grp.Kids, ctx) + ")"; break;
-            case "LEN": s = "LENGTH(RTRIM(" + Sub(grp.Kids, ctx) + "))"; break;
-            case "DATALENGTH": s = "LENGTH(" + Sub(grp.Kids, ctx) + ")"; break;
-            case "SUBSTRING": s = "SUBSTR(" + Sub(grp.Kids, ctx) + ")"; break;
-            case "CHARINDEX": if (a.Count < 2) return false; s = "INSTR(" + Sub(a[1], ctx) + "," + Sub(a[0], ctx) + ")"; break;
-            case "LEFT": if (a.Count != 2) return false; s = "SUBSTR(" + Sub(a[0], ctx) + ",1," + Sub(a[1], ctx) + ")"; break;
-            case "RIGHT": if (a.Count != 2) return false; s = "SUBSTR(" + Sub(a[0], ctx) + ",-(" + Sub(a[1], ctx) + "))"; break;
-            case "YEAR": s = "CAST(strftime('%Y'," + Sub(grp.Kids, ctx) + ") AS INTEGER)"; break;
-            case "MONTH": s = "CAST(strftime('%m'," + Sub(grp.Kids, ctx) + ") AS INTEGER)"; break;
-            case "DAY": s = "CAST(strftime('%d'," + Sub(grp.Kids, ctx) + ") AS INTEGER)"; break;
-            case "DATEADD":
-                {
-                    if (a.Count != 3 || a[0].Count != 1) return false;
-                    string unit = a[0][0].T.ToLowerInvariant() switch
-                    {
-                        "day" or "dd" or "d" => "days", "month" or "mm" or "m" => "months", "year" or "yy" or "yyyy" => "years",
-                        "hour" or "hh" => "hours", "minute" or "mi" or "n" => "minutes", "second" or "ss" or "s" => "seconds",
-                        _ => throw new SqlError(50000, "DATEADD(" + a[0][0].T + ") is not supported by the stand-in.")
-                    };
-                    s = "strftime('%Y-%m-%d %H:%M:%f'," + Sub(a[2], ctx) + ",(" + Sub(a[1], ctx) + ")||' " + unit + "')"; break;
-                }
-            case "DATEDIFF":
-                {
-                    if (a.Count != 3 || a[0].Count != 1) return false;
-                    if (a[0][0].T.ToLowerInvariant() is not ("day" or "dd" or "d")) throw new SqlError(50000, "DATEDIFF(" + a[0][0].T + ") is not supported by the stand-in.");
-                    s = "CAST(julianday(date(" + Sub(a[2], ctx) + ")) - julianday(date(" + Sub(a[1], ctx) + ")) AS INTEGER)"; break;
-                }
             case "CAST":
                 {
                     int k = grp.Kids.FindLastIndex(x => x.Is("AS"));
                     if (k < 0) return false;
-                    s = Cast(Sub(grp.Kids.GetRange(0, k), ctx), grp.Kids.GetRange(k + 1, grp.Kids.Count - k - 1), null); break;
+                    s = Cast(Sub(grp.Kids.GetRange(0, k), ctx), grp.Kids.GetRange(k + 1, grp.Kids.Count - k - 1)); break;
                 }
-            case "CONVERT":
-                {
-                    if (a.Count < 2) return false;
-                    s = Cast(Sub(a[1], ctx), a[0], a.Count > 2 ? Sub(a[2], ctx).Trim() : null); break;
-                }
-            case "IDENT_CURRENT":
-                s = "(SELECT seq FROM sqlite_sequence WHERE name = " + Sub(grp.Kids, ctx) + ")"; break;
             default: return false;
         }
         i++; Sp(sb); sb.Append(s); return true;
     }
 
-    static string Cast(string expr, List<Node> type, string style)
+    static string Cast(string expr, List<Node> type)
     {
         string t = type.Count > 0 ? type[0].T.ToUpperInvariant() : "";
-        string len = type.Count > 1 && type[1].IsGroup && type[1].Kids.Count == 1 && type[1].Kids[0].K == TK.Num ? type[1].Kids[0].T : null;
         switch (t)
         {
             case "INT": case "INTEGER": case "BIGINT": case "SMALLINT": case "TINYINT": case "BIT":
                 return "CAST(" + expr + " AS INTEGER)";
-            case "DECIMAL": case "NUMERIC": case "MONEY": case "SMALLMONEY": case "FLOAT": case "REAL":
-                return "CAST(" + expr + " AS REAL)";
-            case "DATE": return "date(" + expr + ")";
-            case "DATETIME": case "DATETIME2": case "SMALLDATETIME":
-                return "strftime('%Y-%m-%d %H:%M:%f'," + expr + ")";
-            case "VARCHAR": case "NVARCHAR": case "CHAR": case "NCHAR": case "TEXT": case "NTEXT":
-                {
-                    string fmt = style switch { "103" => "%d/%m/%Y", "104" => "%d.%m.%Y", "112" => "%Y%m%d", "108" => "%H:%M:%S", "23" => "%Y-%m-%d", "120" => "%Y-%m-%d %H:%M:%S", _ => null };
-                    string v = fmt != null ? "strftime('" + fmt + "'," + expr + ")" : "CAST(" + expr + " AS TEXT)";
-                    return len != null ? "SUBSTR(" + v + ",1," + len + ")" : v;
-                }
-            default: throw new SqlError(50000, "CAST/CONVERT to " + t + " is not supported by the stand-in.");
+            default: throw new SqlError(50000, "CAST to " + t + " is not supported by the stand-in.");
         }
     }
 
@@ -411,87 +335,29 @@ public static class Tsql
     }
 
     // ---------------------------------------------------------------- DDL
-    /// <summary>CREATE TABLE in T-SQL to SQLite: IDENTITY becomes INTEGER PRIMARY KEY AUTOINCREMENT, (MAX) a
-    /// large length, text columns COLLATE NOCASE (SQL Server's default collation is case-insensitive),
-    /// CLUSTERED/NONCLUSTERED, ON [PRIMARY] and WITH (...) options are dropped. Returns extra statements
-    /// (identity seeds) in <paramref name="after"/>.</summary>
-    public static string CreateTable(List<Node> stmt, ITranslationContext ctx, List<string> after)
+    /// <summary>CREATE TABLE in T-SQL to SQLite: the IDENTITY column becomes INTEGER PRIMARY KEY AUTOINCREMENT,
+    /// (MAX) a large length, text columns COLLATE NOCASE (SQL Server's default collation is case-insensitive).</summary>
+    public static string CreateTable(List<Node> stmt, ITranslationContext ctx)
     {
         int g = stmt.FindIndex(x => x.IsGroup);
         if (g < 0) throw new SqlError(102, "Incorrect syntax near CREATE TABLE.");
-        var nameParts = stmt.GetRange(2, g - 2).Where(x => x.IsName).Select(x => x.T).ToList();
-        string table = nameParts[^1];
-        var defs = Args(stmt[g].Kids);
-        // the IDENTITY column becomes SQLite's INTEGER PRIMARY KEY; another primary key becomes UNIQUE
-        string identity = defs.FirstOrDefault(d => d.Count > 0 && d.Any(x => x.Is("IDENTITY")))?[0].T;
+        string table = stmt.GetRange(2, g - 2).Last(x => x.IsName).T;
         var outDefs = new List<string>();
-        foreach (var d0 in defs)
+        foreach (var d in Args(stmt[g].Kids))
         {
-            var d = d0.Where(x => !(x.Is("CLUSTERED") || x.Is("NONCLUSTERED") || x.Is("ROWGUIDCOL") || x.Is("SPARSE"))).ToList();
-            if (d.Count == 0) continue;
-            if (d[0].Is("CONSTRAINT") || d[0].Is("PRIMARY") || d[0].Is("UNIQUE") || d[0].Is("FOREIGN") || d[0].Is("CHECK") || d[0].Is("INDEX"))
-            {
-                int w = d.FindIndex(x => x.Is("WITH")); if (w >= 0) d = d.GetRange(0, w);
-                int on = d.FindIndex(x => x.Is("ON"));     // ON [PRIMARY] (not ON DELETE ...)
-                if (on >= 0 && on + 1 < d.Count && d[on + 1].IsName && d[on + 1].T.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase)) d = d.GetRange(0, on);
-                int pk = d.FindIndex(x => x.Is("PRIMARY"));
-                if (pk >= 0 && identity != null && d.Count > pk + 2 && d[pk + 2].IsGroup)
-                {
-                    if (d[pk + 2].Kids.Count(x => x.IsName && !x.Is("ASC") && !x.Is("DESC")) == 1
-                        && string.Equals(d[pk + 2].Kids[0].T, identity, StringComparison.OrdinalIgnoreCase)) continue;
-                    d[pk] = new Node { K = TK.Word, T = "UNIQUE" }; d.RemoveAt(pk + 1);
-                }
-                outDefs.Add(Sub(d, ctx)); continue;
-            }
-            string col = d[0].T; int p = 1;
+            var sb = new StringBuilder("\"" + d[0].T + "\" ");
+            if (d.Any(x => x.Is("IDENTITY"))) { outDefs.Add(sb.Append("INTEGER PRIMARY KEY AUTOINCREMENT").ToString()); continue; }
+            int p = 1;
             var typeNodes = new List<Node>();
-            while (p < d.Count && d[p].IsName && !IsColumnKeyword(d[p])) { typeNodes.Add(d[p]); p++; if (d.Count > p && d[p].IsGroup) { typeNodes.Add(d[p]); p++; break; } }
-            string typeName = string.Join(" ", typeNodes.Where(x => !x.IsGroup).Select(x => x.T.ToUpperInvariant()));
+            while (p < d.Count && d[p].IsName && !d[p].Is("NULL") && !d[p].Is("NOT")) { typeNodes.Add(d[p]); p++; if (d.Count > p && d[p].IsGroup) { typeNodes.Add(d[p]); p++; break; } }
+            sb.Append(string.Join(" ", typeNodes.Where(x => !x.IsGroup).Select(x => x.T.ToUpperInvariant())));
             var args = typeNodes.FirstOrDefault(x => x.IsGroup);
-            var sb = new StringBuilder("\"" + col + "\" ");
-            int id = d.FindIndex(x => x.Is("IDENTITY"));
-            if (id < 0 && identity != null)
-                for (int k = 0; k + 1 < d.Count; k++)
-                    if (d[k].Is("PRIMARY") && d[k + 1].Is("KEY")) { d[k] = new Node { K = TK.Word, T = "UNIQUE" }; d.RemoveAt(k + 1); }
-            if (id >= 0)
-            {
-                if (id + 1 < d.Count && d[id + 1].IsGroup)
-                {
-                    var ia = Args(d[id + 1].Kids);
-                    if (ia.Count > 0 && ia[0].Count == 1 && long.TryParse(ia[0][0].T, out long seed) && seed != 1)
-                        after.Add("INSERT INTO sqlite_sequence(name, seq) VALUES ('" + table + "', " + (seed - 1) + ")");
-                }
-                outDefs.Add(sb.Append("INTEGER PRIMARY KEY AUTOINCREMENT").ToString()); continue;
-            }
-            sb.Append(typeName);
             if (args != null)
                 sb.Append('(').Append(string.Join(",", args.Kids.Where(x => x.K != TK.Comma).Select(x => x.Is("MAX") ? "2147483647" : x.T))).Append(')');
-            var rest = d.GetRange(p, d.Count - p);
-            int coll = rest.FindIndex(x => x.Is("COLLATE"));
-            bool ci = true;
-            if (coll >= 0) { ci = rest[coll + 1].T.Contains("_CI", StringComparison.OrdinalIgnoreCase); rest.RemoveRange(coll, 2); }
-            // DEFAULT f() needs parentheses in SQLite
-            for (int k = 0; k + 2 < rest.Count; k++)
-                if (rest[k].Is("DEFAULT") && rest[k + 1].K == TK.Word && !rest[k + 1].IsGroup && rest[k + 2].IsGroup)
-                { rest[k + 1] = new Node { Kids = new List<Node> { rest[k + 1], rest[k + 2] } }; rest.RemoveAt(k + 2); }
-            if (rest.Count > 0) sb.Append(' ').Append(Sub(rest, ctx));
-            if (TextTypes.Contains(typeNodes.Count > 0 ? typeNodes[0].T : "")) sb.Append(ci ? " COLLATE NOCASE" : " COLLATE BINARY");
+            if (p < d.Count) sb.Append(' ').Append(Sub(d.GetRange(p, d.Count - p), ctx));
+            if (TextTypes.Contains(typeNodes.Count > 0 ? typeNodes[0].T : "")) sb.Append(" COLLATE NOCASE");
             outDefs.Add(sb.ToString());
         }
         return "CREATE TABLE \"" + table + "\" (\n  " + string.Join(",\n  ", outDefs) + "\n)";
-    }
-
-    static bool IsColumnKeyword(Node n) =>
-        n.Is("NULL") || n.Is("NOT") || n.Is("IDENTITY") || n.Is("PRIMARY") || n.Is("DEFAULT") || n.Is("CONSTRAINT") ||
-        n.Is("UNIQUE") || n.Is("REFERENCES") || n.Is("CHECK") || n.Is("COLLATE") || n.Is("FOREIGN");
-
-    /// <summary>Other DDL (CREATE INDEX, DROP TABLE, ...): the general translation without index options.</summary>
-    public static string OtherDdl(List<Node> stmt, ITranslationContext ctx)
-    {
-        var d = stmt.Where(x => !(x.Is("CLUSTERED") || x.Is("NONCLUSTERED"))).ToList();
-        int w = d.FindIndex(x => x.Is("WITH")); if (w > 0) d = d.GetRange(0, w);
-        int on = d.FindLastIndex(x => x.Is("ON"));
-        if (on > 0 && on + 1 < d.Count && d[on + 1].IsName && d[on + 1].T.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase)) d = d.GetRange(0, on);
-        return Sub(d, ctx);
     }
 }
