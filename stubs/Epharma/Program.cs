@@ -1,7 +1,7 @@
 // Stand-in for Epharma's PBM web service (SOAP 1.2: WsDelivery, WsAutorizador, WsStream) for SYDALOR's tests.
 // It is not Epharma's code: the real service can't be reached here. This file is the HTTP/1.1 side: a small
 // server on 127.0.0.1 (TcpListener, so any Host header and any path are accepted) that hands each POST body to
-// Service (Service.cs) and writes its SOAP reply back. GET answers a one-line text, handy to see that it is up.
+// Service (Service.cs) and writes its SOAP reply back.
 //   dotnet stubs/Epharma/bin/Debug/net10.0/EpharmaStandIn.dll --port 18085 --login farmacia --senha segredo \
 //          --pedidos stubs/Epharma/pedidos.xml [--cartoes stubs/Epharma/cartoes.xml]
 // --cartoes defaults to cartoes.xml beside the --pedidos file. State lives in memory for the run.
@@ -68,24 +68,13 @@ public static class Program
                     net.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
                 byte[] body = ReadBody(input, headers);
 
-                string method = requestLine.Split(' ')[0];
-                int status; string contentType, text;
-                if (method == "POST")
-                {
-                    (status, text) = service.Handle(Encoding.UTF8.GetString(body));
-                    contentType = "application/soap+xml; charset=utf-8";
-                }
-                else if (method == "GET" || method == "HEAD")
-                    (status, contentType, text) = (200, "text/plain; charset=utf-8", "Epharma stand-in for SYDALOR's tests: POST SOAP 1.2 requests here.\n");
-                else
-                    (status, contentType, text) = (405, "text/plain; charset=utf-8", "Method not allowed\n");
-
+                var (status, text) = service.Handle(Encoding.UTF8.GetString(body));
                 byte[] payload = Encoding.UTF8.GetBytes(text);
-                string reason = status switch { 200 => "OK", 405 => "Method Not Allowed", _ => "Internal Server Error" };
+                string reason = status == 200 ? "OK" : "Internal Server Error";
                 var response = new MemoryStream();
-                response.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {reason}\r\nContent-Type: {contentType}\r\n"
+                response.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {reason}\r\nContent-Type: application/soap+xml; charset=utf-8\r\n"
                                                       + $"Content-Length: {payload.Length}\r\nConnection: close\r\n\r\n"));
-                if (method != "HEAD") response.Write(payload);
+                response.Write(payload);
                 net.Write(response.ToArray());
                 net.Flush();
                 client.Client.Shutdown(SocketShutdown.Send);
@@ -99,18 +88,7 @@ public static class Program
     static byte[] ReadBody(Stream input, Dictionary<string, string> headers)
     {
         var body = new MemoryStream();
-        if (headers.TryGetValue("Transfer-Encoding", out var te) && te.Contains("chunked", StringComparison.OrdinalIgnoreCase))
-        {
-            while (true)
-            {
-                string sizeLine = ReadLine(input) ?? "0";
-                int size = Convert.ToInt32(sizeLine.Split(';')[0].Trim(), 16);
-                if (size == 0) { while (!string.IsNullOrEmpty(ReadLine(input))) { } break; }
-                Copy(input, body, size);
-                ReadLine(input);
-            }
-        }
-        else if (headers.TryGetValue("Content-Length", out var cl) && int.TryParse(cl, out int length))
+        if (headers.TryGetValue("Content-Length", out var cl) && int.TryParse(cl, out int length))
             Copy(input, body, length);
         return body.ToArray();
     }

@@ -10,7 +10,7 @@
 //               0800 terminal initialization; 0100/000000 authorization; 0100/010000 its cancellation;
 //               0100/300000 consultation by NSUHost; 0200/000000 sale; 0200/020000 sale cancellation;
 //               0500 closing; anything else CodigoResposta 12. A reply answers Transacao + 10 (0810, 0110, ...).
-//   WsStream    <Arquivo xmlns="http://xsd.epharma.com.br/WsStream">, Acao DL: stores an order's file.
+//   WsStream    <Arquivo xmlns="http://xsd.epharma.com.br/WsStream">, Acao DL: checks and acknowledges an order's file.
 using System.Globalization;
 using System.Xml.Linq;
 
@@ -41,7 +41,7 @@ public sealed class Service
         public XElement Xml;                       // the Pedido as LP lists it (domain shape, no Ocorrencias)
         public List<(int Codigo, string Descricao, int Ordem)> Ocorrencias = new();
     }
-    sealed class Card { public string Numero, Nome; public int Desconto; }
+    sealed class Card { public int Desconto; }
     sealed class Med
     {
         public string Tipo, Codigo, Categoria, Nome, MenorPreco;
@@ -49,12 +49,12 @@ public sealed class Service
     }
     sealed class Auth
     {
-        public string Nsu, Cartao, Terminal, Farmacia, Paciente, Pedido, Estado = "autorizada"; // vendida, cancelada
+        public string Nsu, Cartao, Terminal, Farmacia, Paciente, Estado = "autorizada"; // vendida, cancelada
         public XElement Receita; public DateTime Data; public List<Med> Meds = new();
     }
     sealed class Sale
     {
-        public string Nsu, Terminal, Farmacia, Documento; public List<Auth> Auths; public DateTime Data;
+        public string Nsu, Terminal, Farmacia; public List<Auth> Auths; public DateTime Data;
         public long Total; public bool Cancelada;
     }
 
@@ -65,7 +65,6 @@ public sealed class Service
     readonly Dictionary<string, Auth> auths = new();
     readonly Dictionary<string, Sale> sales = new();
     readonly Dictionary<string, (string Terminal, string Farmacia)> terminais = new();   // by CNPJ + terminal
-    readonly Dictionary<string, byte[]> arquivos = new();          // by order number
     readonly object gate = new();
     int nextNsu = 100000, nextTerminal = 0;
 
@@ -91,15 +90,11 @@ public sealed class Service
                 foreach (var ean in item.El("Ean")?.Elements() ?? Enumerable.Empty<XElement>())
                     produtos[ean.Value.Trim()] = item.V("Produto");
             string cartao = xml.V("DadosBeneficiario", "Cartao");
-            if (cartao.Length > 0) cards[Norm(cartao)] = new Card { Numero = cartao, Nome = o.Beneficiario, Desconto = 10 };
+            if (cartao.Length > 0) cards[Norm(cartao)] = new Card { Desconto = 10 };
         }
         if (File.Exists(cartoesFile))
             foreach (var c in XDocument.Load(cartoesFile).Root.Elements())
-                cards[Norm(c.V("Numero"))] = new Card
-                {
-                    Numero = c.V("Numero"), Nome = c.V("Nome"),
-                    Desconto = int.TryParse(c.V("Desconto"), out int d) ? d : 10,
-                };
+                cards[Norm(c.V("Numero"))] = new Card { Desconto = int.TryParse(c.V("Desconto"), out int d) ? d : 10 };
     }
 
     // ---------------------------------------------------------------- SOAP
@@ -224,10 +219,7 @@ public sealed class Service
             if (b64.Length == 0 || !Convert.TryFromBase64String(b64, buffer, out int size))
                 status = Status(S, "99", "Arquivo invalido: ArquivoBase64 vazio ou nao esta em base64");
             else
-            {
-                arquivos[o.Numero] = buffer[..size];
                 status = Status(S, "00", $"Arquivo {r.V("Tipo")} .{r.V("Extensao").TrimStart('.')} do pedido {o.Numero} recebido ({size} bytes)");
-            }
         }
         Log("WsStream", acao, "Status " + status.V("Codigo"));
         return new XElement(S + "Arquivo", new XAttribute("xmlns", S.NamespaceName),
@@ -311,7 +303,7 @@ public sealed class Service
         var a = new Auth
         {
             Cartao = cartao, Terminal = Norm(r.V("CodigoTerminal")), Farmacia = Norm(r.V("CodigoFarmacia")),
-            Paciente = r.V("DadosPacientes", "Paciente", "Nome"), Pedido = pedido, Data = DateTime.Now,
+            Paciente = r.V("DadosPacientes", "Paciente", "Nome"), Data = DateTime.Now,
             Receita = r.El("InformacaoConsultaReceita", "InformacaoConsulta", "InformacaoReceitaNaoCadastrada"),
         };
         foreach (var m in meds)
@@ -428,7 +420,7 @@ public sealed class Service
         string terminal = Norm(r.V("CodigoTerminal")), farmacia = Norm(r.V("CodigoFarmacia"));
         var sale = new Sale
         {
-            Nsu = NewNsu(), Auths = list, Data = DateTime.Now, Documento = documento,
+            Nsu = NewNsu(), Auths = list, Data = DateTime.Now,
             Terminal = terminal.Length > 0 ? terminal : list[0].Terminal, Farmacia = farmacia.Length > 0 ? farmacia : list[0].Farmacia,
             Total = list.SelectMany(a => a.Meds).Sum(m => m.Pv * m.Qtd),
         };
