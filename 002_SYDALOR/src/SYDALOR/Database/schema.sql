@@ -349,7 +349,6 @@ CREATE TABLE [dbo].[ksOcorrenciasEpharma] (
 );
 
 CREATE TABLE [dbo].[ksParametrosConfig] (
-    parametroId INT IDENTITY(1,1) PRIMARY KEY,
     parametroKey VARCHAR(100) NULL,
     parametroValue VARCHAR(500) NULL
 );
@@ -533,13 +532,4 @@ CREATE TABLE [dbo].[ksPedidoItemEpharma] (
     Ean VARCHAR(20) NULL,
     Termolabil VARCHAR(10) NULL,
     quantidade DECIMAL(18,4) NULL
-);
-
-CREATE TABLE [dbo].[KSPharmasystemLog] (
-    pedidoId INT NULL,
-    logXML VARCHAR(MAX) NULL,
-    logOrigem VARCHAR(100) NULL,
-    logWSChamado VARCHAR(255) NULL,
-    logMensagemRetorno VARCHAR(MAX) NULL,
-    logDataInclusao DATETIME NULL
 );
