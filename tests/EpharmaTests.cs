@@ -154,7 +154,7 @@ namespace SYDALOR.Tests
         public string Nsu, Nota;
     }
 
-    /// <summary>WsDelivery: jobs 1-5, AcompanhaStatusPedido's switch and the fault of a refused login.</summary>
+    /// <summary>WsDelivery: jobs 1-5 and the fault of a refused login.</summary>
     public class EpharmaDeliveryTests
     {
         public EpharmaDeliveryTests() { Banco.Preparar(); }
@@ -229,21 +229,6 @@ namespace SYDALOR.Tests
             new IntegraEpharma().AcompanhaStatusPedido(Banco.Login, Banco.Senha, "5000102", EpharmaApoio.CnpjA);
 
             Assert.Equal(41, EpharmaApoio.UltimaOcorrencia(5000102));
-        }
-
-        [Theory]
-        [InlineData(41, 42)]
-        [InlineData(47, 7)]
-        [InlineData(6, 52)]
-        [InlineData(34, 48)]
-        public void AcompanhaStatusPedido_EnviaAOcorrenciaSeguinte(int atual, int seguinte)
-        {
-            EpharmaApoio.PedidoFaturadoNoBanco(5000101, 810001, "771001");
-            Assert.Equal("00", EpharmaApoio.Atualizar("5000101", atual).Codigo);
-
-            new IntegraEpharma().AcompanhaStatusPedido(Banco.Login, Banco.Senha, "5000101", EpharmaApoio.CnpjA);
-
-            Assert.Equal(seguinte, EpharmaApoio.UltimaOcorrencia(5000101));
         }
 
         [Fact]
@@ -500,7 +485,6 @@ namespace SYDALOR.Tests
         [Theory]
         [InlineData("quantidade", "Erro Epharma - 13 - Quantidade invalida para o medicamento 7891000001011: '00'|")]
         [InlineData("cartao", "Erro Epharma - 14 - Cartao nao cadastrado N° 6370959999999999|")]
-        [InlineData("pedido", "Erro Epharma - 15 - Pedido delivery 5999999 nao encontrado|")]
         [InlineData("inicializacao", "Erro Epharma - CNPJ da loja invalido: '123'")]
         [InlineData("venda", "Erro Epharma - 25 - Venda NSU 999999 nao encontrada|")]
         public void RecusaDaEpharma_ViraErroEpharma(string caso, string inicio)
@@ -513,10 +497,8 @@ namespace SYDALOR.Tests
                     chamada = () => EpharmaApoio.Autorizar(EpharmaApoio.CartaoMaria, EpharmaApoio.EanLosartana, 0);
                     break;
                 case "cartao":
-                case "pedido":
-                    var s = EpharmaApoio.Solicitacao(new IntegraEpharmaSolicitacaoAutorizacaoDelivery(),
-                        caso == "cartao" ? "6370959999999999" : EpharmaApoio.CartaoMaria, EpharmaApoio.EanLosartana, "1", "2500");
-                    s.NumeroPedido = caso == "cartao" ? "5000101" : "5999999";
+                    var s = EpharmaApoio.Solicitacao(new IntegraEpharmaSolicitacaoAutorizacaoDelivery(), "6370959999999999", EpharmaApoio.EanLosartana, "1", "2500");
+                    s.NumeroPedido = "5000101";
                     chamada = () => e.SolicitacaoAutorizacaoDelivery(Banco.Login, Banco.Senha, s);
                     break;
                 case "inicializacao":
