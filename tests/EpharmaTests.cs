@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
@@ -205,17 +206,22 @@ namespace SYDALOR.Tests
         public void AtualizaStatusPedidos_EnviaONsuEOCnpjDoBanco()
         {
             EpharmaApoio.PedidoFaturadoNoBanco(5000101, 810001, "771001");
+            Banco.Exec("UPDATE ksPedido SET pedidoDataEntrega = '20/05/2024 14:30:00' WHERE pedidoId = 810001");   // as the ERP (pt-BR) writes it
             var dt = new DataTable();
             dt.Columns.Add("NumeroPedido");
             dt.Rows.Add("5000101");
 
-            IntegraEpharmaAtualizaPedido r = new IntegraEpharma().AtualizaStatusPedidos(dt, Banco.Login, Banco.Senha, EpharmaApoio.CnpjA, 43, 4);
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            IntegraEpharmaAtualizaPedido r;
+            try { r = new IntegraEpharma().AtualizaStatusPedidos(dt, Banco.Login, Banco.Senha, EpharmaApoio.CnpjA, 43, 4); }
+            finally { Thread.CurrentThread.CurrentCulture = cultura; }
 
             Assert.Equal("00", r.Codigo);
             Assert.Equal("Ocorrencia 43 - Pedido separado registrada no pedido 5000101", r.Mensagem);
             // the request logged (password hidden) carries the order's NSU from KsPedidoItem
             DataTable log = Banco.Consulta("SELECT xmlEntrada FROM ksLogEpharma WHERE xmlEntrada LIKE @p0",
-                "%<NumeroAutorizacao>771001</NumeroAutorizacao>%<CodigoOcorrencia>43</CodigoOcorrencia>%");
+                "%<NumeroAutorizacao>771001</NumeroAutorizacao>%<CodigoOcorrencia>43</CodigoOcorrencia>%<DataEntrega>20/05/2024 14:30:00</DataEntrega>%");
             string entrada = (string)log.Rows.Cast<DataRow>().Last()["xmlEntrada"];
             Assert.Contains("<web:senha>****</web:senha>", entrada);
         }
@@ -229,6 +235,9 @@ namespace SYDALOR.Tests
             new IntegraEpharma().AcompanhaStatusPedido(Banco.Login, Banco.Senha, "5000102", EpharmaApoio.CnpjA);
 
             Assert.Equal(41, EpharmaApoio.UltimaOcorrencia(5000102));
+            DataRow lida = new Ocorrencia().ListarFiltro().Rows.Cast<DataRow>().Single();   // the occurrences it read replace the local table
+            Assert.Equal(1, Convert.ToInt32(lida["Codigo"]));
+            Assert.Equal("Pedido aprovado", lida["Descricao"]);
         }
 
         [Fact]

@@ -223,7 +223,7 @@ namespace SYDALOR
                         oAtualizaPedido.TipoServico = tipoServico;
                         oAtualizaPedido.NumeroServico = "";
                         oAtualizaPedido.DataPostagem = DateTime.Now;
-                        oAtualizaPedido.DataEntrega = DateTime.Parse(dtPedido.Rows[0]["pedidoDataEntrega"].ToString().Replace("/", ""));
+                        oAtualizaPedido.DataEntrega = DateTime.Parse(dtPedido.Rows[0]["pedidoDataEntrega"].ToString());
                         oAtualizaPedido.DescricaoEntrega = "";
                         oAtualizaPedido.Observacao = "";
 
@@ -314,6 +314,7 @@ namespace SYDALOR
                             oOcor.Codigo = int.Parse(dtOcorrencia.Rows[x]["Codigo"].ToString());
                             oOcor.Descricao = dtOcorrencia.Rows[x]["Descricao"].ToString();
                             oOcor.Ordem = (!string.IsNullOrEmpty(dtOcorrencia.Rows[x]["Ordem"].ToString()) ? int.Parse(dtOcorrencia.Rows[x]["Ordem"].ToString()) : 0);
+                            oOcor.Incluir();
                         }
                         if (oOcor != null)
                         {
