@@ -417,8 +417,9 @@ namespace SYDALOR.Tests
         public void Venda_ConfirmaComAChaveDaNFe()
         {
             PedidoAutorizado p = EpharmaApoio.AutorizarPedido(810101, EpharmaApoio.CartaoMaria, EpharmaApoio.EanLosartana, 2);
+            var e = new IntegraEpharma();
 
-            IntegraEpharmaVendaResponse r = new IntegraEpharma().Venda(Banco.Login, Banco.Senha, EpharmaApoio.VendaDo(p));
+            IntegraEpharmaVendaResponse r = e.Venda(Banco.Login, Banco.Senha, EpharmaApoio.VendaDo(p));
 
             Assert.Equal("00", r.CodigoResposta);
             Assert.Matches(@"^\d{6}$", r.NSUHost);
@@ -427,6 +428,11 @@ namespace SYDALOR.Tests
             Assert.Matches("^35\\d{4}" + EpharmaApoio.CnpjA + "55001" + p.Nota.PadLeft(9, '0') + "1\\d{9}$", chave);
             Assert.Contains("<NSU>" + p.Nsu + "</NSU>", r.xmlEnvio);
             Assert.Contains("<QuantidadeSolicitada>02</QuantidadeSolicitada>", r.xmlEnvio);
+
+            // an invoice the ERP doesn't find: a failure, not the reply of the sale before
+            IntegraEpharmaVendaResponse semNota = e.Venda(Banco.Login, Banco.Senha, EpharmaApoio.VendaDo(new PedidoAutorizado { PedidoId = p.PedidoId, Nota = "999999" }));
+            Assert.Equal("99", semNota.CodigoResposta);
+            Assert.Null(semNota.NSUHost);
         }
 
         [Fact]
@@ -455,6 +461,17 @@ namespace SYDALOR.Tests
             Assert.Contains("<NumeroCupomFiscalPDV>810103</NumeroCupomFiscalPDV>", r.xmlEnvio);
             Assert.Contains("<QuantidadeSolicitada>03</QuantidadeSolicitada>", r.xmlEnvio);
             Assert.Contains("cupom 810103 PDV 0001", r.Mensagem);
+
+            // no authorization in the order's log: the terminal and pharmacy the caller gives
+            PedidoAutorizado semLog = EpharmaApoio.AutorizarPedido(810104, EpharmaApoio.CartaoAna, EpharmaApoio.EanMetformina, 1);
+            Banco.Exec("DELETE FROM garroNoLogTransacao WHERE pedidoId = 810104");
+            IntegraEpharmaVenda venda = EpharmaApoio.VendaDo(semLog);
+            venda.CodigoTerminal = EpharmaApoio.Terminal;
+            venda.CodigoFarmacia = EpharmaApoio.Farmacia;
+            r = new IntegraEpharma().VendaDeliveryCupom(Banco.Login, Banco.Senha, venda);
+            Assert.Equal("00", r.CodigoResposta);
+            Assert.Contains("<NSU>" + semLog.Nsu + "</NSU>", r.xmlEnvio);
+            Assert.Contains("<CodigoTerminal>" + EpharmaApoio.Terminal + "</CodigoTerminal>", r.xmlEnvio);
         }
 
         [Fact]

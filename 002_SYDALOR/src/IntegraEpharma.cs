@@ -249,7 +249,7 @@ namespace SYDALOR
                             if (nodeListLoaded[i].ChildNodes[0].ChildNodes[j].Name.Equals("Mensagem"))
                             {
                                 MensagemResponse oResp = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodeListLoaded[i].InnerXml, typeof(MensagemResponse));
-                                if ((!oResp.CodigoResposta.Equals("00") && !oResp.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(oResp.CodigoResposta))
+                                if (string.IsNullOrEmpty(oResp.CodigoResposta) || (!oResp.CodigoResposta.Equals("00") && !oResp.CodigoResposta.Equals("77")))
                                 {
                                     Util.WriteLog("Erro Epharma - " + oResp.CodigoResposta + " - " + oResp.Mensagem + "| NSU- " + xmlNSUHosts + "|Pedido " + oItemPedido.pedidoId.ToString() + "|" + nodeListLoaded[i].InnerXml);
 
@@ -353,8 +353,11 @@ namespace SYDALOR
                             NSUHosts oNsu = new NSUHosts();
                             oNsu.NSU = dtItens.Rows[i]["pedidoEpharmaNSU"].ToString();
                             Venda.NSUHosts.Add(oNsu);
-                            Venda.CodigoTerminal = dtP.Rows[0]["CodigoTerminal"].ToString();
-                            Venda.CodigoFarmacia = dtP.Rows[0]["CodigoFarmacia"].ToString();
+                            if (dtP != null && dtP.Rows.Count > 0)
+                            {
+                                Venda.CodigoTerminal = dtP.Rows[0]["CodigoTerminal"].ToString();
+                                Venda.CodigoFarmacia = dtP.Rows[0]["CodigoFarmacia"].ToString();
+                            }
                         }
                         if (!string.IsNullOrEmpty(xml))
                             break;
@@ -471,7 +474,7 @@ namespace SYDALOR
                             if (nodeListLoaded[i].ChildNodes[0].ChildNodes[j].Name.Equals("Mensagem"))
                             {
                                 MensagemResponse oResp = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodeListLoaded[i].InnerXml, typeof(MensagemResponse));
-                                if ((!oResp.CodigoResposta.Equals("00") && !oResp.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(oResp.CodigoResposta))
+                                if (string.IsNullOrEmpty(oResp.CodigoResposta) || (!oResp.CodigoResposta.Equals("00") && !oResp.CodigoResposta.Equals("77")))
                                 {
                                     Util.WriteLog("Erro Epharma - " + oResp.CodigoResposta + " - " + oResp.Mensagem + "|" + nodeListLoaded[i].InnerXml);
 

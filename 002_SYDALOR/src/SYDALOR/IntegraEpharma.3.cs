@@ -219,7 +219,7 @@ namespace SYDALOR
                                 if (nodeLst[i].ChildNodes[0].ChildNodes[n].Name.Equals("Mensagem"))
                                 {
                                     MensagemResponse mensage = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodeLst[i].InnerXml, typeof(MensagemResponse));
-                                    if (!(mensage.CodigoResposta.Equals("00") || mensage.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(mensage.CodigoResposta))
+                                    if (string.IsNullOrEmpty(mensage.CodigoResposta) || !(mensage.CodigoResposta.Equals("00") || mensage.CodigoResposta.Equals("77")))
                                      {
                                         Util.WriteLog("Erro Epharma - " + mensage.CodigoResposta + " - " + mensage.Mensagem + "|" + nodeLst[i].InnerXml);
                                      }

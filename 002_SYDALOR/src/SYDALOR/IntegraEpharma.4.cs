@@ -101,7 +101,7 @@ namespace SYDALOR
                         if (responseElements[i].ChildNodes[0].ChildNodes[x].Name.Equals("Mensagem"))
                         {
                             MensagemResponse resposta = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml, typeof(MensagemResponse));
-                            if ((!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(resposta.CodigoResposta))
+                            if (string.IsNullOrEmpty(resposta.CodigoResposta) || (!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")))
                             {
                                 throw new Exception("Erro Epharma - " + resposta.CodigoResposta + " - " + resposta.Mensagem + "|" + responseElements[i].InnerXml);
                             }
@@ -329,7 +329,7 @@ namespace SYDALOR
                                 if (responseElements[i].ChildNodes[0].ChildNodes[x].Name.Equals("Mensagem"))
                                 {
                                     MensagemResponse resposta = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml, typeof(MensagemResponse));
-                                    if ((!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(resposta.CodigoResposta))
+                                    if (string.IsNullOrEmpty(resposta.CodigoResposta) || (!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")))
                                     {
                                         Util.WriteLog("Erro Epharma - " + resposta.CodigoResposta + " - " + resposta.Mensagem + "| NSU- " + strNSUHosts + "|Pedido " + piLogica.pedidoId.ToString() + "|" + responseElements[i].InnerXml);
                                     }
@@ -341,6 +341,8 @@ namespace SYDALOR
                             oVendaResponse.pedidoId = Venda.pedidoId;
                         }
                     }
+                    else
+                        return new IntegraEpharmaVendaResponse() { Mensagem = ret.XML, CodigoResposta = "99" };
                     return oVendaResponse;
                 }
                 catch (Exception err)
@@ -433,7 +435,7 @@ namespace SYDALOR
                         if (responseElements[i].ChildNodes[0].ChildNodes[x].Name.Equals("Mensagem"))
                         {
                             MensagemResponse resposta = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml, typeof(MensagemResponse));
-                            if ((!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(resposta.CodigoResposta))
+                            if (string.IsNullOrEmpty(resposta.CodigoResposta) || (!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")))
                             {
                                 throw new Exception("Erro Epharma - " + resposta.CodigoResposta + " - " + resposta.Mensagem + "|" + responseElements[i].InnerXml);
                             }
@@ -538,7 +540,7 @@ namespace SYDALOR
                         if (responseElements[i].ChildNodes[0].ChildNodes[x].Name.Equals("Mensagem"))
                         {
                             MensagemResponse resposta = (MensagemResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml, typeof(MensagemResponse));
-                            if ((!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")) || string.IsNullOrEmpty(resposta.CodigoResposta))
+                            if (string.IsNullOrEmpty(resposta.CodigoResposta) || (!resposta.CodigoResposta.Equals("00") && !resposta.CodigoResposta.Equals("77")))
                             {
                                 throw new Exception("Erro Epharma - " + resposta.CodigoResposta + " - " + resposta.Mensagem + "|" + responseElements[i].InnerXml);
                             }

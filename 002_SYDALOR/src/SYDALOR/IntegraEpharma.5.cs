@@ -108,7 +108,7 @@ namespace SYDALOR
                     }
                     catch (Exception)
                     {
-                        throw new Exception();
+                        throw;
                     }
 
                 }
@@ -116,7 +116,7 @@ namespace SYDALOR
             }
             catch (Exception)
             {
-                throw new Exception();
+                throw;
             }
             finally
             { _AppServer.disconnect(); }
