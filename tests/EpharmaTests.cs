@@ -656,7 +656,7 @@ namespace SYDALOR.Tests
             Assert.Equal("recebido", status.Mensagem);
 
             Assert.Equal("<Delivery><Pedidos><p:Pedido>1</p:Pedido></Pedidos></Delivery>", IntegraEpharma.RemoveAllXmlNamespace(
-                "<Delivery xmlns=\"http://xsd.epharma.com.br/WsDelivery\"><Pedidos xmlns:p=\"urn:p\"><p:Pedido>1</p:Pedido></Pedidos></Delivery>"));
+                "<Delivery xmlns=\"http://xsd.epharma.com.br/WsDelivery\"><Pedidos xmlns:p=\"urn:p\" xmlns:ped=\"urn:ped\"><p:Pedido>1</p:Pedido></Pedidos></Delivery>"));
 
             XElement envelope = XElement.Parse("<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:a='urn:a'>"
                 + "<soap:Body a:lang='pt'><a:Erro><a:Mensagem>falhou</a:Mensagem></a:Erro></soap:Body></soap:Envelope>");
@@ -666,12 +666,13 @@ namespace SYDALOR.Tests
             Assert.Equal("pt", (string)envelope.Element("Body").Attribute("lang"));
 
             List<dynamic> itens = XElement.Parse("<Itens><Item seq='1'><Produto>LOSARTANA</Produto><Ean><Codigo>7891000001011</Codigo></Ean></Item>"
-                + "<Item seq='2'><Produto>INSULINA</Produto></Item></Itens>").ToDynamicList();
+                + "<Item seq='2'><Produto>INSULINA</Produto><Telefone>1</Telefone><Telefone>2</Telefone></Item></Itens>").ToDynamicList();
             Assert.Equal(2, itens.Count);
             Assert.Equal("1", (string)itens[0].seq);
             Assert.Equal("LOSARTANA", (string)itens[0].Produto);
-            Assert.Single((List<dynamic>)itens[0].Ean);
+            Assert.Equal("7891000001011", (string)Assert.Single((List<dynamic>)itens[0].Ean).Codigo);
             Assert.Equal("INSULINA", (string)itens[1].Produto);
+            Assert.Equal(new[] { "1", "2" }, ((List<dynamic>)itens[1].Telefone).Cast<string>());
         }
     }
 }

@@ -141,7 +141,7 @@ namespace SYDALOR
 
                 var useList = gn.HasElements && ((gn.Elements().Count() > 1 &&
                                                 gn.Elements().All(e => e.Name.LocalName.ToLower() ==
-                                                                        gn.Elements().First().Name.LocalName))
+                                                                        gn.Elements().First().Name.LocalName.ToLower()))
 
                                         ||
                                         gn.Name.LocalName.ToLower() ==
@@ -213,7 +213,7 @@ namespace SYDALOR
         /// <returns></returns>
         public static string RemoveAllXmlNamespace(string xmlData)
         {
-            string xmlnsPattern = "\\s+xmlns\\s*(:\\w)?\\s*=\\s*\\\"(?<url>[^\\\"]*)\\\"";
+            string xmlnsPattern = "\\s+xmlns\\s*(:\\w+)?\\s*=\\s*\\\"(?<url>[^\\\"]*)\\\"";
             var matchCol = Regex.Matches(xmlData, xmlnsPattern);
             foreach (Match m in matchCol)
             {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace SYDALOR
@@ -28,19 +29,34 @@ namespace SYDALOR
                     {
                         if (xElement.HasElements)
                         {
-                            ((IDictionary<string, dynamic>)obj).Add(xElement.Name.LocalName, xElement.ToDynamicList());
+                            AddValue((IDictionary<string, object>)obj, element, xElement, xElement.ToDynamicList());
                         }
                         else
                         {
-                            ((IDictionary<string, object>)obj).Add(xElement.Name.LocalName, (object)xElement.Value);
+                            AddValue((IDictionary<string, object>)obj, element, xElement, (object)xElement.Value);
                         }
                     }
                 }
+                else
+                    ((IDictionary<string, object>)obj).Add(element.Name.LocalName, (object)element.Value);
 
                 data.Add(obj);
             }
 
             return data;
+        }
+
+        /// <summary>Adds a child's value; a name that repeats among the element's children holds the list of their values.</summary>
+        private static void AddValue(IDictionary<string, object> obj, XElement element, XElement child, object value)
+        {
+            if (element.Elements(child.Name).Count() > 1)
+            {
+                if (!obj.ContainsKey(child.Name.LocalName))
+                    obj.Add(child.Name.LocalName, new List<dynamic>());
+                ((List<dynamic>)obj[child.Name.LocalName]).Add(value);
+            }
+            else
+                obj.Add(child.Name.LocalName, value);
         }
     }
 }
