@@ -135,17 +135,18 @@ namespace SYDALOR.Tests
             });
         }
 
-        /// <summary>True when a message with this subject is in the SMTP stand-in's Maildir (new/) within 10 s.</summary>
-        public static bool ChegouNaCaixa(string assunto)
+        /// <summary>The message with this subject in the SMTP stand-in's Maildir (new/), waited for up to 10 s; null if none came.</summary>
+        public static string ChegouNaCaixa(string assunto)
         {
             string novos = Path.Combine(ConfigurationManager.AppSettings["MAILDIR"], "new");
             for (int i = 0; i < 100; i++)
             {
-                if (Directory.Exists(novos) && Directory.GetFiles(novos).Any(f => File.ReadAllText(f).Contains(assunto)))
-                    return true;
+                string texto = Directory.Exists(novos) ? Directory.GetFiles(novos).Select(File.ReadAllText).FirstOrDefault(t => t.Contains(assunto)) : null;
+                if (texto != null)
+                    return texto;
                 Thread.Sleep(100);
             }
-            return false;
+            return null;
         }
     }
 
@@ -607,12 +608,14 @@ namespace SYDALOR.Tests
         [Fact]
         public void ConstrutorDeSeisArgumentos_EnviaNaHora()
         {
-            string assunto = "SYDALOR pedido faturado " + Guid.NewGuid().ToString("N");
+            string assunto = "SYDALOR pedido faturado " + Guid.NewGuid().ToString("N"), semCopia = "SYDALOR sem copia " + Guid.NewGuid().ToString("N");
 
             new Email("sydalor@example.com", "farmacia@example.com", assunto, "<p>Pedido 5000101 faturado</p>",
                 new List<string> { "copia@example.com" }, null);
+            new Email("sydalor@example.com", "farmacia@example.com", semCopia, "<p>Pedido 5000102 faturado</p>", null, null);
 
-            Assert.True(EpharmaApoio.ChegouNaCaixa(assunto));
+            Assert.Matches("(?m)^Cc: copia@example.com", EpharmaApoio.ChegouNaCaixa(assunto));
+            Assert.NotNull(EpharmaApoio.ChegouNaCaixa(semCopia));
         }
 
         [Fact]
@@ -621,10 +624,15 @@ namespace SYDALOR.Tests
             string assunto = "SYDALOR comprovante " + Guid.NewGuid().ToString("N");
             var email = new Email("sydalor@example.com", "farmacia@example.com", assunto, "<p>Comprovante do pedido 5000102</p>");
             email.SetSMTP(new SmtpClient("127.0.0.1", 2525));
+            email.Copia.Add("copia@example.com");
+            email.CopiarOculta.Add("oculta@example.com");
 
             email.Send();
 
-            Assert.True(EpharmaApoio.ChegouNaCaixa(assunto));
+            string mensagem = EpharmaApoio.ChegouNaCaixa(assunto);
+            Assert.Matches("(?m)^Cc: copia@example.com", mensagem);
+            Assert.Matches("(?m)^X-RcptTo: .*oculta@example.com", mensagem);   // the envelope's recipients
+            Assert.DoesNotMatch("(?m)^Bcc:", mensagem);
         }
 
         [Theory]

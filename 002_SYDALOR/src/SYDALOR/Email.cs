@@ -50,7 +50,7 @@ namespace CYDANO
         private void init(string de, string para, string assunto, string conteudo, List<string> Copia, Attachment Attachment)
         {
             Destinatarios = new List<string>();
-            this.Copia = Copia;
+            this.Copia = Copia ?? new List<string>();
             CopiarOculta = new List<string>();
             if (!string.IsNullOrWhiteSpace(para))
                 Destinatarios.Add(para);
@@ -108,7 +108,7 @@ namespace CYDANO
                         for (int i = 0; i < this.Copia.Count; i++)
                         {
                             ma = new MailAddress(Copia[i].ToString());
-                            mm.Bcc.Add(ma);
+                            mm.CC.Add(ma);
                         }
                     }
 
@@ -169,9 +169,11 @@ namespace CYDANO
                         for (int i = 0; i < Copia.Count; i++)
                         {
                             ma = new MailAddress(Copia[i].ToString());
-                            mailMessage.Bcc.Add(ma);
+                            mailMessage.CC.Add(ma);
                         }
                     }
+                    foreach (string Oculta in CopiarOculta)
+                        mailMessage.Bcc.Add(new MailAddress(Oculta));
 
                     Util.WriteLog(" antes Send");
                     SMTP.Send(mailMessage);
