@@ -145,6 +145,8 @@ namespace SYDALOR.Tests
 
             var f = new PedidoData { NomeCliente = "BRUNO FIL", CodigoCliente = 7102, pedidoStatus = "AGUARDANDOAPROVACAO", dtInicio = new DateTime(2024, 3, 10), dtFim = new DateTime(2024, 3, 10) };
             DataRow r = Dados.Uma(f.ListarFiltro("7102001", null, "RJ"));
+            Assert.Equal(id, Convert.ToInt32(Dados.Uma(f.ListarFiltro("7102001", "7102000000", "RJ"))["pedidoId"]));
+            Assert.Equal(0, f.ListarFiltro("7102001", "71030000000103", "RJ").Rows.Count);
             Assert.Equal(id, Convert.ToInt32(r["pedidoId"]));
             Assert.Equal(997102, Convert.ToInt32(r["clienteIdERP"]));
             Assert.Equal("PLANO 7102", r["NomeCartao"]);
@@ -438,6 +440,7 @@ namespace SYDALOR.Tests
             Assert.True(id > 0);
             Assert.True(c.ClienteExiste());
             Assert.Equal(id, new ClienteEpharma { clienteCPF = "71120000001" }.RetornarIdCliente());
+            Assert.Equal(0, new ClienteEpharma { clienteCPF = "71129999999" }.RetornarIdCliente());
             var o = new ClienteEpharma { clienteTipoPessoa = "F", clienteCPF = "71120000001" };
             Assert.True(o.ObterPorCpfCnpj());
             Assert.Equal(id, o.clienteId);
@@ -519,6 +522,9 @@ namespace SYDALOR.Tests
             Assert.Equal("REP7114", new ClienteEpharma { medicoId = "711401" }.ObterRepresentante());
             Assert.Equal("7114PR", c.BuscaMedicoCRMCliente(cli));
             Assert.Equal("000001SP", c.BuscaMedicoCRMCliente(-7114));
+            Assert.Equal("", c.RetornaMedicoId("997114", "PR"));   // no such doctor: empty, as on the other failures
+            Assert.Equal("", c.RetornaMedicoConsProfissional(-7114));
+            Assert.Equal("", new ClienteEpharma { medicoId = "-7114" }.ObterRepresentante());
 
             var d = new ClienteEpharma { clienteCPF = "71140000001" };
             d.DefinirMedicoCRM();   // the customer's CRM, padded to 6 digits
@@ -551,8 +557,8 @@ namespace SYDALOR.Tests
         [Fact]
         public void Convenio_Incluir_InsertBulkCopy_ListarFiltro_e_Deletar()
         {
-            Assert.True(new ConvenioEpharma { CodigoConvenio = 711501, NomeConvenio = "CONV INCLUIDO", TipoReceita = 1, TipoConvenio = 2, TipoTabelaPreco = 3 }.Incluir());
-            DataRow r = Dados.Uma(new ConvenioEpharma().ListarFiltro(), "CodigoConvenio = 711501");
+            Assert.True(new ConvenioEpharma { CodigoConvenio = 711501, NomeConvenio = "CONV INCLUIDO", TipoReceita = 1, TipoConvenio = 2, TipoTabelaPreco = 3, estabelecimentoId = 7114 }.Incluir());
+            DataRow r = Dados.Uma(new ConvenioEpharma { estabelecimentoId = 7114 }.ListarFiltro());
             Assert.Equal("CONV INCLUIDO", r["NomeConvenio"]);
             Assert.Equal(3, Convert.ToInt32(r["TipoTabelaPreco"]));
 

@@ -311,6 +311,7 @@ namespace SYDALOR.Tests
             DataRow guardada = new InicializacaoEpharma { estabelecimentoId = 951 }.ListarFiltro().Rows.Cast<DataRow>().Single();
             Assert.Equal("00004321", guardada["CodigoTerminal"]);
             Assert.Equal(r.xmlResposta, guardada["xmlResposta"]);
+            Assert.Equal("00004321", new InicializacaoEpharma().ListarFiltro().Rows.Cast<DataRow>().Single()["CodigoTerminal"]);   // no filter: the latest
             Assert.True(new InicializacaoEpharma().Deletar());
             Assert.Empty(new InicializacaoEpharma { estabelecimentoId = 951 }.ListarFiltro().Rows.Cast<DataRow>());
         }

@@ -326,7 +326,7 @@ namespace SYDALOR
                                             FROM ksPedidoEpharma PED
                                                  INNER JOIN ksClienteEpharma CLI ON(CLI.pedidoId = PED.pedidoId)
                                                  LEFT JOIN kscliente c ON c.clienteCPF = cli.Cpf             
-                                            WHERE 1=1 AND PED.pedidoAprovado IS NULL  {0}  {1} {2} {3} {4} {5}
+                                            WHERE 1=1 AND PED.pedidoAprovado IS NULL  {0}  {1} {2} {3} {4} {5} {6}
                                             ORDER BY ped.pedidoId DESC
                                             "
                                                 , (!string.IsNullOrEmpty(NomeCliente)) ? "AND CLI.Nome like '%" + NomeCliente.Replace("'", "''") + "%'" : string.Empty
@@ -336,6 +336,7 @@ namespace SYDALOR
                                                 (!this.CodigoCliente.Equals(0)) ? " and CLI.CodigoCartao = " + this.CodigoCliente.ToString() : string.Empty
                                                 , (!string.IsNullOrEmpty(pedidoStatus)) ? " and PED.pedidoStatus = '" + pedidoStatus.Replace("'", "''") + "'" : string.Empty
                                                 , (!DtIni.Year.Equals(1)) ? " and (DataHoraPedido between " + " '" + DtIni.ToString("yyy-MM-dd HH:mm:ss") + "'" + " AND " + " '" + DtFim.ToString("yyy-MM-dd HH:mm:ss") + "')" : string.Empty
+                                                , (!string.IsNullOrEmpty(cnpj)) ? " AND PED.Cnpj like '%" + cnpj.Replace("'", "''") + "%'" : string.Empty
                                                 );
 
                 DataTable dt = dba.getDataTable(Query, this);
@@ -568,7 +569,10 @@ namespace SYDALOR
                 catch (Exception)
                 {
                     System.Threading.Thread.Sleep(3000);
-                    dba.executeNonQuery(Query, this);
+                    if (!dba.executeNonQuery(Query, this))
+                    {
+                        throw new Exception(dba.LastMessage);
+                    }
                 }
 
                 return true;
@@ -614,7 +618,10 @@ namespace SYDALOR
                 catch (Exception)
                 {
                     System.Threading.Thread.Sleep(3000);
-                    dba.executeNonQuery(Query, this);
+                    if (!dba.executeNonQuery(Query, this))
+                    {
+                        throw new Exception(dba.LastMessage);
+                    }
                 }
 
                 return true;

@@ -1195,7 +1195,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
                     return string.Empty;
                 }
 
-                return vDT.Rows[0]["medicoId"].ToString();
+                return vDT.Rows.Count > 0 ? vDT.Rows[0]["medicoId"].ToString() : string.Empty;
             }
             finally
             {
@@ -1224,7 +1224,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
                         return "";
                     }
 
-                return vDT.Rows[0]["medicoConsProfissional"].ToString();
+                return vDT.Rows.Count > 0 ? vDT.Rows[0]["medicoConsProfissional"].ToString() : "";
             }
             finally
             {
@@ -1255,7 +1255,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
                     return "";
                 }
 
-                return vDT.Rows[0]["representanteId"].ToString();
+                return vDT.Rows.Count > 0 ? vDT.Rows[0]["representanteId"].ToString() : "";
 
             }
             finally
@@ -1288,7 +1288,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
                     return 0;
                 }
 
-                return Convert.ToInt32(vDT.Rows[0]["clienteId"]);
+                return vDT.Rows.Count > 0 ? Convert.ToInt32(vDT.Rows[0]["clienteId"]) : 0;
 
             }
             finally

@@ -74,13 +74,15 @@ namespace SYDALOR
                                    ,NomeConvenio
                                    ,TipoReceita
                                    ,TipoConvenio
-                                   ,TipoTabelaPreco)
+                                   ,TipoTabelaPreco
+                                   ,estabelecimentoId)
                              VALUES
                                    (@CodigoConvenio
                                    ,@NomeConvenio
                                    ,@TipoReceita
                                    ,@TipoConvenio
-                                   ,@TipoTabelaPreco)";
+                                   ,@TipoTabelaPreco
+                                   ,@estabelecimentoId)";
 
                 if (!axD.executeNonQuery(txtSql, this))
                     throw new Exception(axD.LastMessage);

@@ -137,7 +137,7 @@ namespace SYDALOR
                     throw new Exception(axD.LastMessage);
                 string txtSql = string.Format(@"SELECT top 1 *
                                             FROM ksInicializacaoEpharma WITH(NOLOCK)
-                                              where  {0}   order by DataLogOn desc ", (estabelecimentoId > 0 ? "estabelecimentoId='" + estabelecimentoId.ToString() + "'" : string.Empty));
+                                              where 1=1 {0}   order by DataLogOn desc ", (estabelecimentoId > 0 ? "AND estabelecimentoId='" + estabelecimentoId.ToString() + "'" : string.Empty));
                 System.Data.DataTable dtTemp = axD.getDataTable(txtSql, this);
                 return dtTemp;
             }
