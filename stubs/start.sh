@@ -10,7 +10,7 @@ run=${SYDALOR_RUN:-/tmp/sydalor-run}
 bash stubs/stop.sh 2>/dev/null || true
 rm -rf "$run" && mkdir -p "$run"   # aiosmtpd creates the Maildir itself
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll --port 14333 --db "$run/sydalor.db" \
-  --schema 002_SYDALOR/src/SYDALOR/Database/schema.sql > "$run/sqlserver.log" 2>&1 &
+  --schema SYDALOR/Database/schema.sql > "$run/sqlserver.log" 2>&1 &
 echo $! > "$run/pids"
 dotnet stubs/Epharma/bin/Debug/net10.0/EpharmaStandIn.dll --port 18085 --login farmacia --senha segredo \
   --pedidos stubs/Epharma/pedidos.xml > "$run/epharma.log" 2>&1 &
