@@ -101,9 +101,9 @@ namespace SYDALOR
 
             try
             {
-                string _scj;
+                string _query;
 
-                _scj = @"                                                             
+                _query = @"                                                             
                        INSERT INTO ksClienteEpharma
                            (pedidoId
                            ,Cartao
@@ -131,7 +131,7 @@ namespace SYDALOR
 
                     _comm = new SqlCommand();
                     _comm.CommandType = CommandType.Text;
-                    _comm.CommandText = _scj;
+                    _comm.CommandText = _query;
                     _comm.Connection = _sqlConn;
                     _comm.Parameters.Clear();
                     _comm.Parameters.AddWithValue("@pedidoId", Util.GetDataValue(pedidoId)).DbType = DbType.Int32;
@@ -684,7 +684,7 @@ namespace SYDALOR
 
                 Util.SetStringToUpper(this);
 
-                string _ks = @"
+                string _query = @"
                             UPDATE	ksCliente SET
 		                             [condicaoPagamentoId]     = @condicaoPagamentoId
 		                            ,[clienteTipoPessoa]	  = @clienteTipoPessoa
@@ -722,7 +722,7 @@ namespace SYDALOR
 
                     _comm = new SqlCommand();
                     _comm.CommandType = CommandType.Text;
-                    _comm.CommandText = _ks;
+                    _comm.CommandText = _query;
                     _comm.Connection = _sqlConn;
 
                     _comm.Parameters.Clear();
