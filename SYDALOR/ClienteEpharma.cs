@@ -1444,7 +1444,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
 
                 if (vDT.Rows.Count == 0)
                 {
-                    this.medicoId = RetornaMedicoId("000001", "SP").ToString();
+                    this.medicoId = RetornaMedicoId("000001", "SP");
                     this.medicoCRM = "000001";
                     this.medicoUFidCRM = "SP";
                     this.medicoConsProfissional = RetornaMedicoConsProfissional(int.Parse(this.medicoId));
@@ -1454,7 +1454,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
                 this.medicoCRM = (string.IsNullOrEmpty(vDT.Rows[0]["medicoCRM"].ToString().Trim())) ? "000001" : vDT.Rows[0]["medicoCRM"].ToString().PadLeft(6, '0');
                 this.medicoUFidCRM = (string.IsNullOrEmpty(vDT.Rows[0]["medicoUFidCRM"].ToString().Trim())) ? "SP" : vDT.Rows[0]["medicoUFidCRM"].ToString();
 
-                this.medicoId = RetornaMedicoId(this.medicoCRM, this.medicoUFidCRM).ToString();
+                this.medicoId = RetornaMedicoId(this.medicoCRM, this.medicoUFidCRM);
                 this.medicoConsProfissional = RetornaMedicoConsProfissional(int.Parse(this.medicoId));
             }
             finally
@@ -1530,7 +1530,7 @@ FROM dbo.ksCliente kc WITH(NOLOCK) Where clienteCPF = '" + TratarAspas(clienteCP
 
                 if (vDT.Rows.Count == 0)
                 {
-                    this.medicoId = RetornaMedicoId("000001", "SP").ToString();
+                    this.medicoId = RetornaMedicoId("000001", "SP");
                     this.medicoCRM = "000001";
                     this.medicoUFidCRM = "SP";
                     this.medicoConsProfissional = RetornaMedicoConsProfissional(int.Parse(this.medicoId));
