@@ -257,7 +257,7 @@ namespace SYDALOR
                 {
                     throw new Exception(dba.LastMessage);
                 }
-                int PedidoIdibi = (!string.IsNullOrEmpty(pedidoId)) ? int.Parse(pedidoId) : 0;
+                int numeroPedido = (!string.IsNullOrEmpty(pedidoId)) ? int.Parse(pedidoId) : 0;
 
                 DateTime DtIni = new DateTime(dtInicio.Year, dtInicio.Month, dtInicio.Day, 0, 0, 0);
                 DateTime DtFim = new DateTime(dtFim.Year, dtFim.Month, dtFim.Day, 23, 59, 59);
@@ -275,7 +275,7 @@ namespace SYDALOR
                                                 ON(CLI.pedidoId = PED.pedidoId)                
                                                 WHERE 1=1 AND PED.pedidoAprovado IS NULL   {0}  {1} {2} {3} {4}"
                                                 , (!string.IsNullOrEmpty(cnpj)) ? "AND cnpj like '%" + cnpj.Replace("'", "''") + "%'" : string.Empty
-                                                , (PedidoIdibi > 0) ? " AND NumeroPedido = " + PedidoIdibi.ToString() : string.Empty
+                                                , (numeroPedido > 0) ? " AND NumeroPedido = " + numeroPedido.ToString() : string.Empty
                                                 , (!string.IsNullOrEmpty(uf)) ? "AND medicoUf ='" + uf.Replace("'", "''") + "'" : string.Empty
                                                 , (!this.CodigoCliente.Equals(0)) ? "and CLI.CodigoCartao = " + this.CodigoCliente.ToString() : string.Empty
                                                 , (!DtIni.Year.Equals(1)) ? "and DataHoraPedido between " + " '" + DtIni.ToString("yyyy-MM-dd HH:mm:ss") + "'" + " AND " + " '" + DtFim.ToString("yyyy-MM-dd HH:mm:ss") + "'" : string.Empty
@@ -308,7 +308,7 @@ namespace SYDALOR
                 {
                     throw new Exception(dba.LastMessage);
                 }
-                int PedidoIdibi = (!string.IsNullOrEmpty(pedidoId)) ? int.Parse(pedidoId) : 0;
+                int numeroPedido = (!string.IsNullOrEmpty(pedidoId)) ? int.Parse(pedidoId) : 0;
 
                 DateTime DtIni = new DateTime(dtInicio.Year, dtInicio.Month, dtInicio.Day, 0, 0, 0);
                 DateTime DtFim = new DateTime(dtFim.Year, dtFim.Month, dtFim.Day, 23, 59, 59);
@@ -330,7 +330,7 @@ namespace SYDALOR
                                             ORDER BY ped.pedidoId DESC
                                             "
                                                 , (!string.IsNullOrEmpty(NomeCliente)) ? "AND CLI.Nome like '%" + NomeCliente.Replace("'", "''") + "%'" : string.Empty
-                                                , (PedidoIdibi > 0) ? " AND NumeroPedido = " + PedidoIdibi.ToString() : string.Empty
+                                                , (numeroPedido > 0) ? " AND NumeroPedido = " + numeroPedido.ToString() : string.Empty
                                                 , (!string.IsNullOrEmpty(uf)) ? " AND medicoUf ='" + uf.Replace("'", "''") + "'" : string.Empty
                                                 ,
                                                 (!this.CodigoCliente.Equals(0)) ? " and CLI.CodigoCartao = " + this.CodigoCliente.ToString() : string.Empty
