@@ -1622,20 +1622,20 @@ SELECT PharmaSystemCartaoNro,
                 {
                     if (!item.IsNull("pedidoStatus"))
                     {
-                        string text = item["pedidoStatus"].ToString();
-                        switch (text)
+                        string descricao = item["pedidoStatus"].ToString();
+                        switch (descricao)
                         {
                             case "AGUARDANDOAPROVACAO":
-                                text = "Aguardando Aprovação";
+                                descricao = "Aguardando Aprovação";
                                 break;
                             case "APROVADO":
-                                text = "Aprovado";
+                                descricao = "Aprovado";
                                 break;
                             case "REPROVADO":
-                                text = "Reprovado";
+                                descricao = "Reprovado";
                                 break;
                         }
-                        retorno.Add(item["pedidoStatus"].ToString(), text);
+                        retorno.Add(item["pedidoStatus"].ToString(), descricao);
                     }
                 }
 
