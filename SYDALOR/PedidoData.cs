@@ -168,7 +168,7 @@ namespace SYDALOR
 
         public int Incluir()
         {
-            SqlConnection c = null;
+            SqlConnection _conn = null;
             SqlCommand _comm = null;
             int pedidoId = 0;
             try
@@ -205,11 +205,11 @@ namespace SYDALOR
 
 
 
-                using (c = new System.Data.SqlClient.SqlConnection())
+                using (_conn = new System.Data.SqlClient.SqlConnection())
                 {
-                    c.ConnectionString = ConfigurationManager.ConnectionStrings["defaultConnection"].ConnectionString;
+                    _conn.ConnectionString = ConfigurationManager.ConnectionStrings["defaultConnection"].ConnectionString;
 
-                    _comm = new System.Data.SqlClient.SqlCommand { CommandType = CommandType.Text, CommandText = Query, Connection = c }; ;
+                    _comm = new System.Data.SqlClient.SqlCommand { CommandType = CommandType.Text, CommandText = Query, Connection = _conn }; ;
 
 
 
@@ -229,7 +229,7 @@ namespace SYDALOR
                     _comm.Parameters.AddWithValue("@pedidoStatus", Util.GetDataValue(pedidoStatus)).DbType = DbType.String;
 
 
-                    c.Open();
+                    _conn.Open();
                     pedidoId = int.Parse(_comm.ExecuteScalar().ToString());
                 }
 
@@ -243,7 +243,7 @@ namespace SYDALOR
             }
             finally
             {
-                c.Close();
+                _conn.Close();
             }
         }
         public DataTable ListarFiltroExportar(string pedidoId, string cnpj, string uf)
