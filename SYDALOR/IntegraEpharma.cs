@@ -54,7 +54,7 @@ namespace SYDALOR
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
               
                 throw;
@@ -100,7 +100,6 @@ namespace SYDALOR
             string xmlEnvio = string.Empty;
             try
             {
-                string endpoint = string.Empty; 
                 string EpharmaUrl = GetParametroValue("UrlEpharma");  
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(EpharmaUrl);
@@ -155,18 +154,14 @@ namespace SYDALOR
                 line = reader.ReadToEnd();
                 xmlEnviado = xmlEnvio;
                 xmlRetornado = line;
-                PedidoData oPedDt = new PedidoData();
                 XmlDocument doc = new XmlDocument();
                 doc.Load(new XmlTextReader(new StringReader(line)));
                 string element = "Delivery";
-                XmlNodeList fonecedor = doc.GetElementsByTagName(element);
+                XmlNodeList nodeListDelivery = doc.GetElementsByTagName(element);
 
-                for (int x = 0; x < fonecedor.Count; x++)
+                for (int x = 0; x < nodeListDelivery.Count; x++)
                 {
-                    //Inicializa objeto antes de carregar informações da cesta.
-                    oPedDt = new PedidoData();
-
-                    retorno = (Pedidos)Deserializar(fonecedor[x].InnerXml, typeof(Pedidos));
+                    retorno = (Pedidos)Deserializar(nodeListDelivery[x].InnerXml, typeof(Pedidos));
                 }
                 return retorno;
             }
@@ -232,7 +227,7 @@ namespace SYDALOR
                 }
                 return oAtualizaPedido;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -241,8 +236,6 @@ namespace SYDALOR
         {
             try
             {
-                string retorno = string.Empty;
-
                 string EpharmaUrl = GetParametroValue("UrlEpharma"); ;
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(EpharmaUrl);
@@ -388,8 +381,6 @@ namespace SYDALOR
         {
             try
             {
-                string retorno = string.Empty;
-
                 string EpharmaUrl = GetParametroValue("UrlEpharma"); ;
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(EpharmaUrl);
@@ -475,8 +466,6 @@ namespace SYDALOR
         {
             try
             {
-                string retorno = string.Empty;
-
                 string EpharmaUrl = GetParametroValue("UrlEpharma"); ;
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(EpharmaUrl);
