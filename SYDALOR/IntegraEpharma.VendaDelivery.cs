@@ -20,13 +20,11 @@ namespace SYDALOR
             try
             {
                 oVendaResponse = new IntegraEpharmaVendaResponse();
-                string result = string.Empty;
 
                 string URLEpharma = GetParametroValue("UrlEpharma");
 
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(URLEpharma);
                 string chaveNfe = string.Empty;
-                PedidoData oPedido = new PedidoData();
                 try
                 {
 
@@ -103,14 +101,12 @@ namespace SYDALOR
                                 if (dtP.Rows.Count > 0)
                                 {
                                     //Retornando o xml da scrits
-                                    var xmlQuestions = dtP.Rows[0]["xmlResposta"].ToString();
+                                    var xmlAutorizacao = dtP.Rows[0]["xmlResposta"].ToString();
                                     XmlDocument xmlDoc = new XmlDocument();
-                                    XmlTextReader reader = new XmlTextReader(new StringReader(xmlQuestions)) { XmlResolver = null };
+                                    XmlTextReader reader = new XmlTextReader(new StringReader(xmlAutorizacao)) { XmlResolver = null };
                                     xmlDoc.Load(reader);
-                                    string tag = "Epharma";
-                                    XmlNodeList nodeListEpharma = xmlDoc.GetElementsByTagName(tag);
 
-                                    oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlQuestions, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
+                                    oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlAutorizacao, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
                                     for (int j = 0; j < oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento.Count; j++)
                                     {
                                         oItemPedido.Ean = oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento[j].CodigoMedicamento;
@@ -280,15 +276,12 @@ namespace SYDALOR
         {
             try
             {
-                string result = string.Empty;
-
                 string URLEpharma = GetParametroValue("UrlEpharma");
 
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(URLEpharma);
 
 
                 string chaveNfe = string.Empty;
-                PedidoData oPedido = new PedidoData();
                 try
                 {
 
@@ -329,14 +322,12 @@ namespace SYDALOR
                                 if (dtP.Rows.Count > 0)
                                 {
                                     //Retornando o xml da scrits
-                                    var xmlQuestions = dtP.Rows[0]["xmlResposta"].ToString();
+                                    var xmlAutorizacao = dtP.Rows[0]["xmlResposta"].ToString();
                                     XmlDocument xmlDoc = new XmlDocument();
-                                    XmlTextReader reader = new XmlTextReader(new StringReader(xmlQuestions)) { XmlResolver = null };
+                                    XmlTextReader reader = new XmlTextReader(new StringReader(xmlAutorizacao)) { XmlResolver = null };
                                     xmlDoc.Load(reader);
-                                    string tag = "Epharma";
-                                    XmlNodeList nodeListEpharma = xmlDoc.GetElementsByTagName(tag);
 
-                                    oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlQuestions, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
+                                    oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlAutorizacao, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
                                     for (int j = 0; j < oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento.Count; j++)
                                     {
                                         oItemPedido.Ean = oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento[j].CodigoMedicamento;
