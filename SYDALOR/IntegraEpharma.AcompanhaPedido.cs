@@ -15,7 +15,6 @@ namespace SYDALOR
         {
             try
             {
-                string responseFromServer = string.Empty;
                 string url = GetParametroValue("UrlEpharma");
                 System.Net.HttpWebRequest c_Http = (HttpWebRequest)WebRequest.Create(url);
                 string postData = @"
@@ -69,10 +68,10 @@ namespace SYDALOR
 
                 System.IO.StreamReader tr = new System.IO.StreamReader(responseDataStream);
 
-                string json = tr.ReadToEnd();
-                LogEpharma.SalvarLog(postData.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>***</web:senha>"), json);
+                string xmlRetorno = tr.ReadToEnd();
+                LogEpharma.SalvarLog(postData.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>***</web:senha>"), xmlRetorno);
 
-                dynamic response = getXMLToObject(json, null);
+                dynamic response = getXMLToObject(xmlRetorno, null);
 
                 IntegraEpharmaAcompanhaPedido _response = new IntegraEpharmaAcompanhaPedido();
 
