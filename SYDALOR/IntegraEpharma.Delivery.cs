@@ -24,12 +24,9 @@ namespace SYDALOR
 
                 HttpWebRequest req = (HttpWebRequest)
                 HttpWebRequest.Create(Url);
-                string xmlcancelamento = string.Empty;
-                PedidoData pedDat = new PedidoData();//pedidos de venda
                 try
                 {
                     oSolicitacaoAutorizacaoResponse = new IntegraEpharmaSolicitacaoAutorizacaoResponse();
-                    string MedicamentosCancel = string.Empty;
                     PedidoItemData PedIte = new PedidoItemData();
                     PedIte.pedidoId = Venda.pedidoId;
                     DataTable dtPedidItem = PedIte.ListaItensPedido();
@@ -141,7 +138,6 @@ namespace SYDALOR
                         }
                     }
                         
-                    string Servico = string.Empty;
                     for (int i1 = 0; i1 < Venda.NSUHosts.Count; i1++)
                     {
                         string xmlcancelamento1 = @"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
@@ -250,7 +246,6 @@ namespace SYDALOR
         {
             try
             {
-                string Medicamentos = string.Empty;
                 string Url = GetParametroValue("UrlEpharma");
                 HttpWebRequest req = (HttpWebRequest)
                 HttpWebRequest.Create(Url);
@@ -398,7 +393,6 @@ namespace SYDALOR
         {
             try
             {
-                string Medicamentos = string.Empty;
                 string Url = GetParametroValue("UrlEpharma");
                 HttpWebRequest req = (HttpWebRequest)
                 HttpWebRequest.Create(Url);
@@ -512,8 +506,6 @@ namespace SYDALOR
                         string responseXml = reader.ReadToEnd();
                         string xmlrevisao = string.Empty;
 
-                        XmlDocument xDocument = new XmlDocument();
-                        
                         XDocument root = XDocument.Parse(responseXml, LoadOptions.PreserveWhitespace);
                         root.Descendants().Attributes().Where(a => a.IsNamespaceDeclaration).Remove();
                         RemoveNamespacePrefix(root.Root);
