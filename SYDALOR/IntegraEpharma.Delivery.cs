@@ -78,9 +78,9 @@ namespace SYDALOR
                                         return new IntegraEpharmaVendaResponse();
                                     }
                                     XmlDocument xmlDoc = new XmlDocument();
-                                    XmlTextReader xmlReader2 = new XmlTextReader(new StringReader(xmlRetorno));
-                                    xmlReader2.XmlResolver = null;
-                                    xmlDoc.Load(xmlReader2);
+                                    XmlTextReader xmlReader = new XmlTextReader(new StringReader(xmlRetorno));
+                                    xmlReader.XmlResolver = null;
+                                    xmlDoc.Load(xmlReader);
                                     string Tag = "Epharma";
                                     XmlNodeList nodeLst = xmlDoc.GetElementsByTagName(Tag);
                                     oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlRetorno, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
@@ -140,7 +140,7 @@ namespace SYDALOR
                         
                     for (int i1 = 0; i1 < Venda.NSUHosts.Count; i1++)
                     {
-                        string xmlcancelamento1 = @"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
+                        string xmlcancelamento = @"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                                                    <soap:Header>
                                                       <web:Autenticacao>
                                                          <!--Optional:-->
@@ -177,8 +177,8 @@ namespace SYDALOR
                                                 </soap:Envelope>";
 
                         ASCIIEncoding encoding = new ASCIIEncoding();
-                        byte[] bytes = encoding.GetBytes(xmlcancelamento1);
-                        GravaAquivo("Envio " + xmlcancelamento1.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));
+                        byte[] bytes = encoding.GetBytes(xmlcancelamento);
+                        GravaAquivo("Envio " + xmlcancelamento.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));
                         IWebProxy proxy = req.Proxy;
                         if (proxy != null)
                         {
@@ -201,9 +201,9 @@ namespace SYDALOR
 
                         GravaAquivo("Retorno " + result);
                         XmlDocument xmlDoc = new XmlDocument();
-                        XmlTextReader xmlReader2 = new XmlTextReader(new StringReader(result));
-                        xmlReader2.XmlResolver = null;
-                        xmlDoc.Load(xmlReader2);
+                        XmlTextReader xmlReader = new XmlTextReader(new StringReader(result));
+                        xmlReader.XmlResolver = null;
+                        xmlDoc.Load(xmlReader);
                         string Tag = "ExecuteResult";
                         XmlNodeList nodeLst = xmlDoc.GetElementsByTagName(Tag);
                         oVendaResponse.xmlRetorno = result;
@@ -222,7 +222,7 @@ namespace SYDALOR
                                 }
 			                }
                             oVendaResponse = (IntegraEpharmaVendaResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodeLst[i].InnerXml, typeof(IntegraEpharmaVendaResponse));
-                            oVendaResponse.xmlEnvio = xmlcancelamento1;
+                            oVendaResponse.xmlEnvio = xmlcancelamento;
                             oVendaResponse.xmlRetorno = nodeLst[i].InnerXml;
                             oVendaResponse.pedidoId = Venda.pedidoId;
                         }
@@ -272,7 +272,7 @@ namespace SYDALOR
                                     </Medicamento>
                                     ";
                 }
-                string xmlcancelamento = @"
+                string xmlSolicitacao = @"
 
                         <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                            <soap:Header>
@@ -325,7 +325,7 @@ namespace SYDALOR
 
                        ";
                 ASCIIEncoding encoding = new ASCIIEncoding();
-                byte[] bytes = encoding.GetBytes(xmlcancelamento);
+                byte[] bytes = encoding.GetBytes(xmlSolicitacao);
                 req.Method = "POST";
                 req.ContentLength = bytes.Length;
                 req.Headers.Add("SOAPAction", "http://webservice.epharma.com.br/Execute");
@@ -337,12 +337,12 @@ namespace SYDALOR
                 Stream responseStream = response.GetResponseStream();
                 StreamReader streamReader = new StreamReader(responseStream);
                 string result = streamReader.ReadToEnd();
-                xmlEnviado = xmlcancelamento;
+                xmlEnviado = xmlSolicitacao;
                 xmlRetornado = result;
                 XmlDocument xmlDoc = new XmlDocument();
-                XmlTextReader xmlReader2 = new XmlTextReader(new StringReader(result));
-                xmlReader2.XmlResolver = null;
-                xmlDoc.Load(xmlReader2);
+                XmlTextReader xmlReader = new XmlTextReader(new StringReader(result));
+                xmlReader.XmlResolver = null;
+                xmlDoc.Load(xmlReader);
                 string Tag = "ExecuteResult";
                 XmlNodeList nodeLst = xmlDoc.GetElementsByTagName(Tag);
                 for (int i = 0; i < nodeLst.Count; i++)
@@ -379,7 +379,7 @@ namespace SYDALOR
                 for (int i = 0; i < nodeLst.Count; i++)
                 {
                     oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodeLst[i].InnerXml, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
-                    oSolicitacaoAutorizacaoResponse.xmlEnvio = xmlcancelamento;
+                    oSolicitacaoAutorizacaoResponse.xmlEnvio = xmlSolicitacao;
                     oSolicitacaoAutorizacaoResponse.xmlRetorno = nodeLst[i].InnerXml;
                 }
             }
@@ -396,7 +396,7 @@ namespace SYDALOR
                 string Url = GetParametroValue("UrlEpharma");
                 HttpWebRequest req = (HttpWebRequest)
                 HttpWebRequest.Create(Url);
-                string xmlcancelamento = string.Format(@"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
+                string xmlEnvio = string.Format(@"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                                                    <soap:Header>
                                                       <web:Autenticacao>
                                                          <!--Optional:-->
@@ -423,7 +423,7 @@ namespace SYDALOR
                                                       </web:Execute>
                                                    </soap:Body> 
                                                   </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, arquivoPdf);
-                string xmlRetorno = string.Format(@"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
+                string xmlEnvioSemArquivo = string.Format(@"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                                                    <soap:Header>
                                                       <web:Autenticacao>
                                                          <!--Optional:-->
@@ -453,9 +453,9 @@ namespace SYDALOR
 
                 
                 ASCIIEncoding encoding = new ASCIIEncoding();
-                byte[] bytes = encoding.GetBytes(xmlcancelamento);
+                byte[] bytes = encoding.GetBytes(xmlEnvio);
 
-                GravaAquivo("Envio WSStream" + xmlRetorno.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));
+                GravaAquivo("Envio WSStream" + xmlEnvioSemArquivo.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));
                 req.Method = "POST";
                 req.ContentLength = bytes.Length;
                 req.Headers.Add("SOAPAction", "http://wshomolo.pbms.com.br:8010/WsConcentrador.asmx?op=Execute");
@@ -471,9 +471,9 @@ namespace SYDALOR
 
                
                 XmlDocument xmlDoc = new XmlDocument();
-                XmlTextReader xmlReader2 = new XmlTextReader(new StringReader(result));
-                xmlReader2.XmlResolver = null;
-                xmlDoc.Load(xmlReader2);
+                XmlTextReader xmlReader = new XmlTextReader(new StringReader(result));
+                xmlReader.XmlResolver = null;
+                xmlDoc.Load(xmlReader);
                 string Tag = "ExecuteResult";
                 XmlNodeList nodeLst = xmlDoc.GetElementsByTagName(Tag);
                 for (int i = 0; i < nodeLst.Count; i++)
