@@ -12,7 +12,6 @@ namespace SYDALOR
         {
             try
             {
-                string nTransacao = string.Empty;
                 string strUrlEpharma = GetParametroValue("UrlEpharma");
 
                 System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strUrlEpharma);
@@ -81,8 +80,6 @@ namespace SYDALOR
         {
             try
             {
-                string nTransacao = string.Empty;
-
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                 string strUrlEpharma = GetParametroValue("UrlEpharma");
@@ -211,8 +208,6 @@ namespace SYDALOR
         {
             try
             {
-                string nTransacao = string.Empty;
-
                 string strUrlEpharma = GetParametroValue("UrlEpharma");
 
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -305,7 +300,7 @@ namespace SYDALOR
                 {
                     if (nodes[j].ChildNodes[0].Name.Equals("Retorno"))
                     {
-                        RetornoMensagem objRetornoMensagem = (RetornoMensagem)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodes[j].InnerXml.ToString(), typeof(RetornoMensagem));
+                        RetornoMensagem objRetornoMensagem = (RetornoMensagem)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + nodes[j].InnerXml, typeof(RetornoMensagem));
                         throw new Exception(objRetornoMensagem.Mensagem);
                     }
 
@@ -346,8 +341,6 @@ namespace SYDALOR
         {
             try
             {
-                string nTransacao = string.Empty;
-
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 string strUrlEpharma = GetParametroValue("UrlEpharma");
                 System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strUrlEpharma);
