@@ -21,7 +21,6 @@ namespace SYDALOR
         {
             try
             {
-                string _wsKeyCode = string.Empty;
                 string endpointAddress = GetParametroValue("UrlEpharma");
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
@@ -127,15 +126,11 @@ namespace SYDALOR
         {
             try
             {
-                string _wsKeyCode = string.Empty;
                 string endpointAddress = GetParametroValue("UrlEpharma");
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
                 
                 string chNfe = string.Empty;
-
-                AppServerLibrary.AppServer app = new AppServerLibrary.AppServer();
-                PedidoData ped = new PedidoData();
 
                 try
                 {
@@ -197,8 +192,6 @@ namespace SYDALOR
                                     XmlTextReader xtrLog = new XmlTextReader(new StringReader(xmlResposta));
                                     xtrLog.XmlResolver = null;
                                     xmlDocLog.Load(xtrLog);
-                                    string tagLog = "Epharma";
-                                    XmlNodeList responseElementsLog = xmlDocLog.GetElementsByTagName(tagLog);
 
                                     oSolicitacaoAutorizacaoResponse = (IntegraEpharmaSolicitacaoAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + xmlResposta, typeof(IntegraEpharmaSolicitacaoAutorizacaoResponse));
 
@@ -546,7 +539,7 @@ namespace SYDALOR
                             }
                         }
                     }
-                    oConsultaAutorizacaoResponse = (IntegraEpharmaConsultaAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml.ToString(), typeof(IntegraEpharmaConsultaAutorizacaoResponse));
+                    oConsultaAutorizacaoResponse = (IntegraEpharmaConsultaAutorizacaoResponse)Deserializar("<?xml version='1.0' encoding='utf-8'?>" + responseElements[i].InnerXml, typeof(IntegraEpharmaConsultaAutorizacaoResponse));
                     oConsultaAutorizacaoResponse.xmlEnvio = body;
                     oConsultaAutorizacaoResponse.xmlRetorno = responseElements[i].InnerXml;
                 }
@@ -619,9 +612,8 @@ namespace SYDALOR
                 log.Response = pResponse;
                 log.GravarLog();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String csErro = ex.Message;
             }
         }
     }
