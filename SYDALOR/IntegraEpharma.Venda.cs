@@ -162,7 +162,7 @@ namespace SYDALOR
                         string Medicamento = string.Empty;
                         PedidoItemData piLogica = new PedidoItemData();
                         piLogica.pedidoId = Venda.pedidoId;
-                        DataTable dtLogOperacao = piLogica.ListaItensPedido();
+                        DataTable dtItens = piLogica.ListaItensPedido();
                         Venda.CodigoProcessamento = "000000";
                         Venda.Transacao = "0200";
                         Venda.CodigoRedePBMS = "009";
@@ -174,11 +174,11 @@ namespace SYDALOR
 
                         Venda.NSUPos = "000001";
 
-                        for (int i = 0; i < dtLogOperacao.Rows.Count; i++)
+                        for (int i = 0; i < dtItens.Rows.Count; i++)
                         {
                             LogIntegracao log = new LogIntegracao();
-                            log.pedidoId = int.Parse(dtLogOperacao.Rows[i]["pedidoId"].ToString());
-                            log.NSUHost = dtLogOperacao.Rows[i]["pedidoEpharmaNSU"].ToString();
+                            log.pedidoId = int.Parse(dtItens.Rows[i]["pedidoId"].ToString());
+                            log.NSUHost = dtItens.Rows[i]["pedidoEpharmaNSU"].ToString();
 
                             Venda.CodigoTerminal = "";
                             Venda.CodigoFarmacia = "";
@@ -198,7 +198,7 @@ namespace SYDALOR
                                     Medicamento += @"<Medicamento>
                                             <TipoMedicamento>" + oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento[0].TipoMedicamento + @"</TipoMedicamento>
                                             <CodigoMedicamento>" + oSolicitacaoAutorizacaoResponse.InformacoesMedicamentos.Medicamento[0].CodigoMedicamento + @"</CodigoMedicamento>
-                                            <QuantidadeSolicitada>" + System.Convert.ToInt32(decimal.Parse(dtLogOperacao.Rows[i]["pedidoItemQuantidade"].ToString())).ToString().PadLeft(2, '0') + @"</QuantidadeSolicitada>
+                                            <QuantidadeSolicitada>" + System.Convert.ToInt32(decimal.Parse(dtItens.Rows[i]["pedidoItemQuantidade"].ToString())).ToString().PadLeft(2, '0') + @"</QuantidadeSolicitada>
                                         </Medicamento>                             
                                     ";
 
@@ -208,7 +208,7 @@ namespace SYDALOR
                             }
 
                             NSUHosts nsuHosts = new NSUHosts();
-                            nsuHosts.NSU = dtLogOperacao.Rows[i]["pedidoEpharmaNSU"].ToString();
+                            nsuHosts.NSU = dtItens.Rows[i]["pedidoEpharmaNSU"].ToString();
                             Venda.NSUHosts.Add(nsuHosts);
                         }
 
@@ -353,12 +353,12 @@ namespace SYDALOR
         {
             try
             {
-                string _wsKeyCode = string.Empty;
+                string endpointAddress = string.Empty;
 
                 SYDALOR.Concentrador.WsConcentradorSoapClient wsClient = new SYDALOR.Concentrador.WsConcentradorSoapClient();
-                _wsKeyCode = wsClient.Endpoint.Address.Uri.OriginalString;
+                endpointAddress = wsClient.Endpoint.Address.Uri.OriginalString;
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_wsKeyCode);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
                 string body = @"
 
                         <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
@@ -454,11 +454,11 @@ namespace SYDALOR
         {
             try
             {
-                string _wsKeyCode = string.Empty;
+                string endpointAddress = string.Empty;
                 SYDALOR.Concentrador.WsConcentradorSoapClient wsClient = new SYDALOR.Concentrador.WsConcentradorSoapClient();
-                _wsKeyCode = wsClient.Endpoint.Address.Uri.OriginalString;
+                endpointAddress = wsClient.Endpoint.Address.Uri.OriginalString;
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_wsKeyCode);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
                 string body = @"
 
                         <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
