@@ -25,9 +25,8 @@ namespace SYDALOR
     {
         private static void _SEM_USO_GravaLog(int intPedidoId, string strlogXML, string strlogOrigem, string strlogWSChamado, string strlogMensagemRetorno)
         {
-            var connection = (SqlConnection)null;
+            SqlConnection connection = null;
             var _comando = new SqlCommand();
-            var _retorno = false;
 
             try
             {
@@ -62,7 +61,7 @@ namespace SYDALOR
                     _comando.Parameters.AddWithValue("@logOrigem", (object)strlogOrigem ?? string.Empty);
                     _comando.Parameters.AddWithValue("@logWSChamado", (object)strlogWSChamado ?? string.Empty);
                     _comando.Parameters.AddWithValue("@logMensagemRetorno", (object)strlogMensagemRetorno ?? string.Empty);
-                    _retorno = (int.Parse(_comando.ExecuteNonQuery().ToString()) > 0);
+                    _comando.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
