@@ -12,7 +12,7 @@ namespace SYDALOR
             if (data == null)
                 data = new List<dynamic>();
 
-            foreach (XElement element in ((IEnumerable<XElement>)elements.Elements()))
+            foreach (XElement element in elements.Elements())
             {
                 dynamic obj = new ExpandoObject();
 
@@ -20,25 +20,25 @@ namespace SYDALOR
                 {
                     foreach (XAttribute attribute in element.Attributes())
                     {
-                        ((IDictionary<string, object>)obj).Add(attribute.Name.LocalName, (object)attribute.Value);
+                        ((IDictionary<string, object>)obj).Add(attribute.Name.LocalName, attribute.Value);
                     }
                 }
                 if (element.HasElements)
                 {
-                    foreach (XElement xElement in element.Elements())
+                    foreach (XElement child in element.Elements())
                     {
-                        if (xElement.HasElements)
+                        if (child.HasElements)
                         {
-                            AddValue((IDictionary<string, object>)obj, element, xElement, xElement.ToDynamicList());
+                            AddValue((IDictionary<string, object>)obj, element, child, child.ToDynamicList());
                         }
                         else
                         {
-                            AddValue((IDictionary<string, object>)obj, element, xElement, (object)xElement.Value);
+                            AddValue((IDictionary<string, object>)obj, element, child, child.Value);
                         }
                     }
                 }
                 else
-                    ((IDictionary<string, object>)obj).Add(element.Name.LocalName, (object)element.Value);
+                    ((IDictionary<string, object>)obj).Add(element.Name.LocalName, element.Value);
 
                 data.Add(obj);
             }
