@@ -133,7 +133,6 @@ namespace SYDALOR
         public bool InsertBulkCopy(System.Data.DataTable dt, string Tabela)
         {
             System.Data.SqlClient.SqlConnection sqlConnection = null;
-            System.Data.SqlClient.SqlCommand _comm = null;
             System.Data.SqlClient.SqlTransaction trans = null;
 
             try

@@ -39,7 +39,7 @@ namespace SYDALOR.Entity
                 cmd.Parameters.AddWithValue("@Request", Request);
                 cmd.Parameters.AddWithValue("@Response", Response);
 
-                int retorno_sql = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
