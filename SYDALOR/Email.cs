@@ -59,19 +59,19 @@ namespace CYDANO
             Remetente = de;
             Html = true;
             this.attachment = Attachment;
-            SmtpClient SMTP = new SmtpClient();
-            SMTP.Host = WebConfigurationManager.AppSettings["SMTP"];
-            SMTP.EnableSsl = System.Convert.ToBoolean(WebConfigurationManager.AppSettings["SMTPEnableSsl"]);
-            SMTP.DeliveryMethod = SmtpDeliveryMethod.Network;
-            SMTP.UseDefaultCredentials = System.Convert.ToBoolean(WebConfigurationManager.AppSettings["SMTPUseDefaultCredentials"]);
-            SMTP.Port = Int32.Parse(WebConfigurationManager.AppSettings["SMTPorta"]);
+            SmtpClient smtpClient = new SmtpClient();
+            smtpClient.Host = WebConfigurationManager.AppSettings["SMTP"];
+            smtpClient.EnableSsl = System.Convert.ToBoolean(WebConfigurationManager.AppSettings["SMTPEnableSsl"]);
+            smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
+            smtpClient.UseDefaultCredentials = System.Convert.ToBoolean(WebConfigurationManager.AppSettings["SMTPUseDefaultCredentials"]);
+            smtpClient.Port = Int32.Parse(WebConfigurationManager.AppSettings["SMTPorta"]);
 
-            if (!SMTP.UseDefaultCredentials)
-                SMTP.Credentials = new NetworkCredential(WebConfigurationManager.AppSettings["SMTPUsuario"], WebConfigurationManager.AppSettings["SMTPSenha"]);
+            if (!smtpClient.UseDefaultCredentials)
+                smtpClient.Credentials = new NetworkCredential(WebConfigurationManager.AppSettings["SMTPUsuario"], WebConfigurationManager.AppSettings["SMTPSenha"]);
 
             try
             {
-                if (SMTP == null)
+                if (smtpClient == null)
                     throw new Exception("Não foi configurado um servidor smtp!");
                 if (string.IsNullOrWhiteSpace(Remetente))
                     throw new Exception("Não foi informado um e-mail remetente!");
@@ -114,7 +114,7 @@ namespace CYDANO
 
                     Util.WriteLog("antes Send");
 
-                    SMTP.Send(mm);
+                    smtpClient.Send(mm);
                 }
             }
             catch (Exception e)
