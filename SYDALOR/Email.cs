@@ -59,7 +59,7 @@ namespace CYDANO
             Remetente = de;
             Html = true;
             this.attachment = Attachment;
-            SmtpClient smtpClient = new SmtpClient();
+            SmtpClient smtpClient = SMTP = new SmtpClient();
             smtpClient.Host = WebConfigurationManager.AppSettings["SMTP"];
             smtpClient.EnableSsl = System.Convert.ToBoolean(WebConfigurationManager.AppSettings["SMTPEnableSsl"]);
             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
@@ -158,7 +158,6 @@ namespace CYDANO
                     mailMessage.Subject = Assunto;
                     mailMessage.IsBodyHtml = Html;
                     mailMessage.Body = Conteudo;
-                    mailMessage.IsBodyHtml = true;
                     if (attachment != null)
                     {
                         mailMessage.Attachments.Add(attachment);

@@ -613,10 +613,13 @@ namespace SYDALOR.Tests
 
             new Email("sydalor@example.com", "farmacia@example.com", assunto, "<p>Pedido 5000101 faturado</p>",
                 new List<string> { "copia@example.com" }, null);
-            new Email("sydalor@example.com", "farmacia@example.com", semCopia, "<p>Pedido 5000102 faturado</p>", null, null);
+            var email = new Email("sydalor@example.com", "farmacia@example.com", semCopia, "<p>Pedido 5000102 faturado</p>", null, null);
 
             Assert.Matches("(?m)^Cc: copia@example.com", EpharmaApoio.ChegouNaCaixa(assunto));
             Assert.NotNull(EpharmaApoio.ChegouNaCaixa(semCopia));
+            email.Assunto = "SYDALOR reenvio " + Guid.NewGuid().ToString("N");
+            email.Send();   // through the SMTP client the constructor configured
+            Assert.NotNull(EpharmaApoio.ChegouNaCaixa(email.Assunto));
         }
 
         [Fact]
@@ -627,6 +630,7 @@ namespace SYDALOR.Tests
             email.SetSMTP(new SmtpClient("127.0.0.1", 2525));
             email.Copia.Add("copia@example.com");
             email.CopiarOculta.Add("oculta@example.com");
+            email.Html = false;
 
             email.Send();
 
@@ -634,6 +638,7 @@ namespace SYDALOR.Tests
             Assert.Matches("(?m)^Cc: copia@example.com", mensagem);
             Assert.Matches("(?m)^X-RcptTo: .*oculta@example.com", mensagem);   // the envelope's recipients
             Assert.DoesNotMatch("(?m)^Bcc:", mensagem);
+            Assert.Matches("(?m)^Content-Type: text/plain", mensagem);
         }
 
         [Theory]
