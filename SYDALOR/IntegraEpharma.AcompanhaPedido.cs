@@ -51,7 +51,7 @@ namespace SYDALOR
 
                        ";
 
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                 byte[] data = encoding.GetBytes(postData);
 
                 c_Http.Method = "POST";

@@ -17,7 +17,7 @@ namespace SYDALOR
                 System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strUrlEpharma);
 
                 string Body = "\r\n\r\n                        <soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>\r\n                           <soap:Header>\r\n                              <web:Autenticacao>\r\n                                 <!--Optional:-->\r\n                                 <web:nmLogin>" + Login + "</web:nmLogin>\r\n                                 <!--Optional:-->\r\n                                 <web:senha>" + Senha + "</web:senha>\r\n                                 <!--Optional:-->\r\n                                 <web:nmServico>WsAutorizador</web:nmServico>\r\n                                 <!--Optional:-->\r\n                                 <web:versao>2.0</web:versao>\r\n                              </web:Autenticacao>\r\n                           </soap:Header>\r\n                           <soap:Body>\r\n                              <web:Execute>\r\n                                 <!--Optional:-->\r\n                               <web:xml>\r\n                                    <![CDATA[<Epharma xmlns='http://xsd.epharma.com.br/autorizador'>         \r\n                                    <Transacao>" + Inicializacao.Transacao + "</Transacao>          \r\n                                    <CNPJLojaTerminal>" + Inicializacao.CNPJLojaTerminal + "</CNPJLojaTerminal>         \r\n                                    <Data>" + Inicializacao.Data + "</Data>         \r\n                                    <NSUPos>" + Inicializacao.NSUPos + "</NSUPos>         \r\n                                    <CodigoTerminal>" + Inicializacao.CodigoTerminal + "</CodigoTerminal>         \r\n                                    <CodigoFarmacia>" + Inicializacao.CodigoFarmacia + "</CodigoFarmacia>         \r\n                                    </Epharma>\r\n                                     ]]>     \r\n                            </web:xml>\r\n                              </web:Execute>\r\n                           </soap:Body>\r\n                        </soap:Envelope>\r\n\r\n                       ";
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 byte[] bodyBytes = encoding.GetBytes(Body);
 
@@ -93,11 +93,11 @@ namespace SYDALOR
                     strMedicamento += " \r\n                                 <Medicamento>" +
                    "\r\n                                      <TipoMedicamento>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].TipoMedicamento.Trim() + "</TipoMedicamento>" +
                    "\r\n                                      <CodigoMedicamento>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoMedicamento.Trim() + "</CodigoMedicamento>" +
-                   "\r\n                                      <Quantidade>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].Quantidade.PadLeft(2, '0').Trim() + "</Quantidade>" +
-                   "\r\n                                      <ValorPrecoBase>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorPrecoBase.PadLeft(7, '0').Trim() + "</ValorPrecoBase>" +
+                   "\r\n                                      <Quantidade>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].Quantidade.Trim().PadLeft(2, '0') + "</Quantidade>" +
+                   "\r\n                                      <ValorPrecoBase>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorPrecoBase.Trim().PadLeft(7, '0') + "</ValorPrecoBase>" +
                    "\r\n                                      <ValorMenorPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorMenorPreco.Trim() + "</ValorMenorPreco>" +
-                   "\r\n                                      <CodigoTabelaPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoTabelaPreco.PadLeft(7, '0').Trim() + "</CodigoTabelaPreco>" +
-                   "\r\n                                      <CodigoCategoriaProduto>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoCategoriaProduto.PadLeft(8, '0').Trim() + "</CodigoCategoriaProduto>"
+                   "\r\n                                      <CodigoTabelaPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoTabelaPreco.Trim().PadLeft(7, '0') + "</CodigoTabelaPreco>" +
+                   "\r\n                                      <CodigoCategoriaProduto>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoCategoriaProduto.Trim().PadLeft(8, '0') + "</CodigoCategoriaProduto>"
                    + "\r\n                                    </Medicamento>\r\n                                    ";
                 }
 
@@ -133,7 +133,7 @@ namespace SYDALOR
                                                "\r\n" +
                                                "\r\n                                                </Epharma>" +
                                                "\r\n                                     ]]>     \r\n                            </web:xml>\r\n                              </web:Execute>\r\n                           </soap:Body>\r\n                        </soap:Envelope>\r\n\r\n                       ";
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 byte[] bodyBytes = encoding.GetBytes(Body);
 
@@ -221,11 +221,11 @@ namespace SYDALOR
                     strMedicamento += " \r\n                                 <Medicamento>" +
                    "\r\n                                      <TipoMedicamento>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].TipoMedicamento.Trim() + "</TipoMedicamento>" +
                    "\r\n                                      <CodigoMedicamento>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoMedicamento.Trim() + "</CodigoMedicamento>" +
-                   "\r\n                                      <Quantidade>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].Quantidade.PadLeft(2, '0').Trim() + "</Quantidade>" +
-                   "\r\n                                      <ValorPrecoBase>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorPrecoBase.PadLeft(7, '0').Trim() + "</ValorPrecoBase>" +
+                   "\r\n                                      <Quantidade>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].Quantidade.Trim().PadLeft(2, '0') + "</Quantidade>" +
+                   "\r\n                                      <ValorPrecoBase>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorPrecoBase.Trim().PadLeft(7, '0') + "</ValorPrecoBase>" +
                    "\r\n                                      <ValorMenorPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].ValorMenorPreco.Trim() + "</ValorMenorPreco>" +
-                   "\r\n                                      <CodigoTabelaPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoTabelaPreco.PadLeft(7, '0').Trim() + "</CodigoTabelaPreco>" +
-                   "\r\n                                      <CodigoCategoriaProduto>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoCategoriaProduto.PadLeft(8, '0').Trim() + "</CodigoCategoriaProduto>"
+                   "\r\n                                      <CodigoTabelaPreco>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoTabelaPreco.Trim().PadLeft(7, '0') + "</CodigoTabelaPreco>" +
+                   "\r\n                                      <CodigoCategoriaProduto>" + Solicitacao.InformacoesMedicamentos.Medicamento[p].CodigoCategoriaProduto.Trim().PadLeft(8, '0') + "</CodigoCategoriaProduto>"
                    + "\r\n                                    </Medicamento>\r\n                                    ";
                 }
 
@@ -258,7 +258,7 @@ namespace SYDALOR
                                                "\r\n                                                  </InformacoesMedicamentos>" +
                                                "\r\n                                                </Epharma>" +
                                                "\r\n                                     ]]>     \r\n                            </web:xml>\r\n                              </web:Execute>\r\n                           </soap:Body>\r\n                        </soap:Envelope>\r\n\r\n                       ";
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 byte[] bodyBytes = encoding.GetBytes(Body);
 
@@ -351,7 +351,7 @@ namespace SYDALOR
                                                 "                                     ]]>     \r\n" +
                                                 "                            </web:xml>\r\n" +
                                                 "                              </web:Execute>\r\n                           </soap:Body>\r\n                        </soap:Envelope>\r\n\r\n                       \r\n\r\n                       ";
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 byte[] bodyBytes = encoding.GetBytes(Body);
 

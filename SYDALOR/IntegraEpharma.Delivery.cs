@@ -176,7 +176,7 @@ namespace SYDALOR
                                                    </soap:Body>
                                                 </soap:Envelope>";
 
-                        ASCIIEncoding encoding = new ASCIIEncoding();
+                        UTF8Encoding encoding = new UTF8Encoding();
                         byte[] bytes = encoding.GetBytes(xmlcancelamento);
                         GravaAquivo("Envio " + xmlcancelamento.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));
                         IWebProxy proxy = req.Proxy;
@@ -324,7 +324,7 @@ namespace SYDALOR
                         </soap:Envelope>
 
                        ";
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(xmlSolicitacao);
                 req.Method = "POST";
                 req.ContentLength = bytes.Length;
@@ -452,7 +452,7 @@ namespace SYDALOR
                                                   </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, "");
 
                 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(xmlEnvio);
 
                 GravaAquivo("Envio WSStream" + xmlEnvioSemArquivo.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>****</web:senha>"));

@@ -71,7 +71,7 @@ namespace SYDALOR
 
                        ";
 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] data = encoding.GetBytes(body);
                 request.Method = "POST";
                 request.ContentLength = data.Length;
@@ -280,7 +280,7 @@ namespace SYDALOR
                                                    </soap:Body>
                                                 </soap:Envelope>";
 
-                        ASCIIEncoding encoding = new ASCIIEncoding();
+                        UTF8Encoding encoding = new UTF8Encoding();
                         byte[] data = encoding.GetBytes(body);
                         IWebProxy proxy = request.Proxy;
                         if (proxy != null)
@@ -396,7 +396,7 @@ namespace SYDALOR
 
                        ";
 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] data = encoding.GetBytes(body);
                 request.Method = "POST";
                 request.ContentLength = data.Length;
@@ -503,7 +503,7 @@ namespace SYDALOR
                            </soap:Body>
                         </soap:Envelope>";
 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] data = encoding.GetBytes(body);
 
                 request.Method = "POST";

@@ -205,7 +205,7 @@ namespace SYDALOR
                                                 </soap:Envelope>";
                     oVendaResponse.xmlEnvio = xmlStr;
 
-                    ASCIIEncoding encoding = new ASCIIEncoding();
+                    UTF8Encoding encoding = new UTF8Encoding();
                     byte[] data = encoding.GetBytes(xmlStr);
                     GravaAquivo("Envio " + (string.IsNullOrEmpty(Senha) ? xmlStr : xmlStr.Replace(Senha, "******")));
                     IWebProxy wprox = webReq.Proxy;
@@ -425,7 +425,7 @@ namespace SYDALOR
                                                    </soap:Body>
                                                 </soap:Envelope>";
 
-                    ASCIIEncoding encoding = new ASCIIEncoding();
+                    UTF8Encoding encoding = new UTF8Encoding();
                     byte[] data = encoding.GetBytes(xmlStr);
                     GravaAquivo("Envio " + (string.IsNullOrEmpty(Senha) ? xmlStr : xmlStr.Replace(Senha, "******")));
                     IWebProxy wprox = webReq.Proxy;

@@ -134,7 +134,7 @@ namespace SYDALOR
 
                        ";
 
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                 byte[] data = encoding.GetBytes(xmlEnvio);
 
                 req.Method = "POST";
@@ -270,7 +270,7 @@ namespace SYDALOR
                            </soap:Body>
                         </soap:Envelope>";
 
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                 byte[] data = encoding.GetBytes(xmlEnvio);
 
                 req.Method = "POST";
@@ -415,7 +415,7 @@ namespace SYDALOR
 
                        ";
 
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                 byte[] data = encoding.GetBytes(xmlEnvio);
 
                 req.Method = "POST";
@@ -513,7 +513,7 @@ namespace SYDALOR
 
                        ";
 
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                 byte[] data = encoding.GetBytes(xmlEnvio);
 
                 req.Method = "POST";

@@ -334,15 +334,15 @@ namespace SYDALOR.Tests
         [Fact]
         public void SolicitacaoAutorizacaoDependente_AprovaParaOPaciente()
         {
-            var s = EpharmaApoio.Solicitacao(new IntegraEpharmaSolicitacaoAutorizacaoDependente(), EpharmaApoio.CartaoJoao, EpharmaApoio.EanAtorvastatina, "1", "2500");
-            s.DadosPacientes = new DadosPacientes { Paciente = new Paciente { Nome = "LUCAS BATISTA LIMA" } };
+            var s = EpharmaApoio.Solicitacao(new IntegraEpharmaSolicitacaoAutorizacaoDependente(), EpharmaApoio.CartaoJoao, EpharmaApoio.EanAtorvastatina, "1", " 2500");   // trimmed, then padded
+            s.DadosPacientes = new DadosPacientes { Paciente = new Paciente { Nome = "JOSÉ CONCEIÇÃO LIMA" } };   // sent as UTF-8, as the request declares
 
             IntegraEpharmaSolicitacaoAutorizacaoResponse r = new IntegraEpharma().SolicitacaoAutorizacaoDependente(Banco.Login, Banco.Senha, s);
 
             Assert.Equal("00", r.CodigoResposta);
             Assert.Matches(@"^\d{6}$", r.NSUHost);
             Assert.Equal("0002125", Assert.Single(r.InformacoesMedicamentos.Medicamento).PrecoVenda);
-            Assert.Contains("<Nome>LUCAS BATISTA LIMA</Nome>", r.xmlRetorno);
+            Assert.Contains("<Nome>JOSÉ CONCEIÇÃO LIMA</Nome>", r.xmlRetorno);
         }
 
         [Fact]
