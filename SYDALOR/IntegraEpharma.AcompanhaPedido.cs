@@ -69,6 +69,7 @@ namespace SYDALOR
                 System.IO.StreamReader tr = new System.IO.StreamReader(responseDataStream);
 
                 string xmlRetorno = tr.ReadToEnd();
+                retorno.Close();
                 LogEpharma.SalvarLog(postData.Replace("<web:senha>" + Senha + "</web:senha>", "<web:senha>***</web:senha>"), xmlRetorno);
 
                 dynamic response = getXMLToObject(xmlRetorno, null);

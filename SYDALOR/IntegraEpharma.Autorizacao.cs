@@ -42,6 +42,7 @@ namespace SYDALOR
                 System.IO.StreamReader sr = new System.IO.StreamReader(responseStream);
 
                 string result = sr.ReadToEnd();
+                webResponse.Close();
 
                 System.Xml.XmlDocument documento = new System.Xml.XmlDocument();
                 documento.Load(new System.Xml.XmlTextReader(new System.IO.StringReader(result)));
@@ -157,6 +158,7 @@ namespace SYDALOR
                 System.IO.StreamReader sr = new System.IO.StreamReader(responseStream);
 
                 string result = sr.ReadToEnd();
+                webResponse.Close();
 
                 xmlEnviado = Body;
                 xmlRetornado = result;
@@ -282,6 +284,7 @@ namespace SYDALOR
                 System.IO.StreamReader sr = new System.IO.StreamReader(responseStream);
 
                 string result = sr.ReadToEnd();
+                webResponse.Close();
 
                 xmlEnviado = Body;
                 xmlRetornado = result;
@@ -375,6 +378,7 @@ namespace SYDALOR
                 System.IO.StreamReader sr = new System.IO.StreamReader(responseStream);
 
                 string result = sr.ReadToEnd();
+                webResponse.Close();
 
                 System.Xml.XmlDocument documento = new System.Xml.XmlDocument();
                 documento.Load(new System.Xml.XmlTextReader(new System.IO.StringReader(result)));

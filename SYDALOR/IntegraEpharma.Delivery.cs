@@ -198,6 +198,7 @@ namespace SYDALOR
                         Stream responseStream = response.GetResponseStream();
                         StreamReader streamReader = new StreamReader(responseStream);
                         string result = streamReader.ReadToEnd();
+                        response.Close();
 
                         GravaAquivo("Retorno " + result);
                         XmlDocument xmlDoc = new XmlDocument();
@@ -337,6 +338,7 @@ namespace SYDALOR
                 Stream responseStream = response.GetResponseStream();
                 StreamReader streamReader = new StreamReader(responseStream);
                 string result = streamReader.ReadToEnd();
+                response.Close();
                 xmlEnviado = xmlSolicitacao;
                 xmlRetornado = result;
                 XmlDocument xmlDoc = new XmlDocument();
@@ -468,6 +470,7 @@ namespace SYDALOR
                 Stream responseStream = response.GetResponseStream();
                 StreamReader streamReader = new StreamReader(responseStream);
                 string result = streamReader.ReadToEnd();
+                response.Close();
 
                
                 XmlDocument xmlDoc = new XmlDocument();

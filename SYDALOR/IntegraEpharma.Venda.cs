@@ -86,6 +86,7 @@ namespace SYDALOR
                 Stream dataStream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(dataStream);
                 string responseFromServer = reader.ReadToEnd();
+                response.Close();
 
                 var xmlDoc = new XmlDocument();
                 XmlTextReader xtr = new XmlTextReader(new StringReader(responseFromServer));
@@ -303,6 +304,7 @@ namespace SYDALOR
                         Stream dataStream = response.GetResponseStream();
                         StreamReader reader = new StreamReader(dataStream);
                         string responseFromServer = reader.ReadToEnd();
+                        response.Close();
 
                         this.xmlEnviado = body;
                         this.xmlRetornado = responseFromServer;
@@ -357,6 +359,7 @@ namespace SYDALOR
 
                 SYDALOR.Concentrador.WsConcentradorSoapClient wsClient = new SYDALOR.Concentrador.WsConcentradorSoapClient();
                 endpointAddress = wsClient.Endpoint.Address.Uri.OriginalString;
+                wsClient.Close();
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
                 string body = @"
@@ -411,6 +414,7 @@ namespace SYDALOR
                 Stream dataStream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(dataStream);
                 string responseFromServer = reader.ReadToEnd();
+                response.Close();
 
                 xmlEnviado = body;
                 xmlRetornado = responseFromServer;
@@ -457,6 +461,7 @@ namespace SYDALOR
                 string endpointAddress = string.Empty;
                 SYDALOR.Concentrador.WsConcentradorSoapClient wsClient = new SYDALOR.Concentrador.WsConcentradorSoapClient();
                 endpointAddress = wsClient.Endpoint.Address.Uri.OriginalString;
+                wsClient.Close();
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpointAddress);
                 string body = @"
@@ -519,6 +524,7 @@ namespace SYDALOR
                 Stream dataStream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(dataStream);
                 string responseFromServer = reader.ReadToEnd();
+                response.Close();
 
                 var xmlDoc = new XmlDocument();
                 XmlTextReader xtr = new XmlTextReader(new StringReader(responseFromServer));

@@ -229,6 +229,7 @@ namespace SYDALOR
 
                     StreamReader sr = new StreamReader(streamRes);
                     string returnString = sr.ReadToEnd();
+                    webResponse.Close();
 
                     this.xmlEnviado = xmlStr;
                     this.xmlRetornado = returnString;
@@ -449,6 +450,7 @@ namespace SYDALOR
 
                     StreamReader sr = new StreamReader(streamRes);
                     string returnString = sr.ReadToEnd();
+                    webResponse.Close();
 
                     this.xmlEnviado = xmlStr;
                     this.xmlRetornado = returnString;

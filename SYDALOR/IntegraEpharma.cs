@@ -152,6 +152,7 @@ namespace SYDALOR
                 StreamReader reader = new StreamReader(RetornoXML);
 
                 line = reader.ReadToEnd();
+                response.Close();
                 xmlEnviado = xmlEnvio;
                 xmlRetornado = line;
                 XmlDocument doc = new XmlDocument();
@@ -288,6 +289,7 @@ namespace SYDALOR
                 StreamReader reader = new StreamReader(RetornoXML);
 
                 string line = reader.ReadToEnd();
+                response.Close();
                 LogEpharma.SalvarLog(OcultarSenha(xmlEnvio, Senha), line);
 
                 DataSet ds = new DataSet();
@@ -433,6 +435,7 @@ namespace SYDALOR
                 StreamReader reader = new StreamReader(RetornoXML);
 
                 string line = reader.ReadToEnd();
+                response.Close();
                 LogEpharma.SalvarLog(OcultarSenha(xmlEnvio, Senha), line);
 
                 DataSet ds = new DataSet();
@@ -531,6 +534,7 @@ namespace SYDALOR
                 StreamReader reader = new StreamReader(RetornoXML);
 
                 string line = reader.ReadToEnd();
+                response.Close();
                 xmlEnviado = xmlEnvio;
                 xmlRetornado = line;
                 LogEpharma.SalvarLog(OcultarSenha(xmlEnvio, Senha), line);

@@ -15,6 +15,7 @@ namespace SYDALOR.Tests
     {
         public const string Login = "farmacia";
         public const string Senha = "segredo";
+        public const string UrlEpharma = "http://127.0.0.1:18085/WsConcentrador.asmx";
         private static readonly object trava = new object();
         private static bool preparado;
 
@@ -24,7 +25,7 @@ namespace SYDALOR.Tests
             {
                 if (preparado) return;
                 Exec("DELETE FROM ksParametrosConfig");
-                string[] parametros = { "UrlEpharma", "http://127.0.0.1:18085/WsConcentrador.asmx", "appServerName", "danfe",
+                string[] parametros = { "UrlEpharma", UrlEpharma, "appServerName", "danfe",
                                         "appServerURL", "AppServer://127.0.0.1:5162/danfe", "programaDanfe", "ftp/ft0518.p" };
                 for (int i = 0; i < parametros.Length; i += 2)
                     Exec("INSERT INTO ksParametrosConfig (parametroKey, parametroValue) VALUES (@p0, @p1)", parametros[i], parametros[i + 1]);

@@ -11,10 +11,12 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using CYDANO;
 using SYDALOR.DOMINIO;
@@ -135,6 +137,17 @@ namespace SYDALOR.Tests
             });
         }
 
+        /// <summary>True when the call, made twice with one connection to the Epharma stand-in, ends within 10 s:
+        /// the second call doesn't wait for a reply that the first left open.</summary>
+        public static bool DuasVezesComUmaConexao(Action chamada)
+        {
+            ServicePoint sp = ServicePointManager.FindServicePoint(new Uri(Banco.UrlEpharma));
+            int limite = sp.ConnectionLimit;
+            sp.ConnectionLimit = 1;
+            try { return Task.Run(() => { chamada(); chamada(); }).Wait(10000); }
+            finally { sp.ConnectionLimit = limite; }
+        }
+
         /// <summary>The message with this subject in the SMTP stand-in's Maildir (new/), waited for up to 10 s; null if none came.</summary>
         public static string ChegouNaCaixa(string assunto)
         {
@@ -177,6 +190,7 @@ namespace SYDALOR.Tests
             Assert.Equal("123456", maria.DadosClinicos.Codigo);
             Assert.Equal(new[] { EpharmaApoio.EanLosartana, EpharmaApoio.EanInsulina }, maria.Itens.Item.Select(i => i.Ean.Codigo.Single()));
             Assert.Equal("2", maria.Itens.Item[0].Quantidade);
+            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => new IntegraEpharma().ListaPedido(Banco.Login, Banco.Senha, EpharmaApoio.CnpjB)));
         }
 
         [Fact]
@@ -259,6 +273,7 @@ namespace SYDALOR.Tests
             Assert.Equal(Enumerable.Range(1, varios.Ocorrencias.Count), varios.Ocorrencias.Select(o => o.Ordem));
             Assert.Equal(1, varios.Ocorrencias.First().Codigo);
             Assert.Equal("Pedido recebido pela farmacia", varios.Ocorrencias.Last().Descricao);
+            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => EpharmaApoio.Acompanhar(5000103)));
         }
 
         [Theory]
@@ -449,6 +464,7 @@ namespace SYDALOR.Tests
             Assert.Equal(p.PedidoId, r.pedidoId);
             Assert.Matches("<NumeroChaveNfe>35\\d{4}" + EpharmaApoio.CnpjA + "\\d{24}</NumeroChaveNfe>", r.xmlEnvio);
             Assert.Contains("<CodigoMedicamento>" + EpharmaApoio.EanAtorvastatina + "</CodigoMedicamento>", r.xmlEnvio);
+            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => new IntegraEpharma().VendaDelivery(Banco.Login, Banco.Senha, EpharmaApoio.VendaDo(p))));
         }
 
         [Fact]
@@ -508,6 +524,8 @@ namespace SYDALOR.Tests
             Assert.Matches(@"^\d{6}$", r.NSUHost);
             Assert.StartsWith("FECHAMENTO TERMINAL 00005555 FARMACIA 000000000000555 DATA " + DateTime.Today.ToString("dd/MM/yyyy"), r.CupomImpresso);
             Assert.EndsWith("QTDE VENDAS 0 TOTAL R$ 0,00", r.CupomImpresso);
+            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => new IntegraEpharma().Fechamento(Banco.Login, Banco.Senha, new IntegraEpharmaFechamento
+            { CodigoProcessamento = "0", NSUPos = "8", CodigoControle = "000", CodigoRedePBMS = "009", VersaoLayout = "007", CodigoTerminal = "5555", CodigoFarmacia = "555" })));
         }
 
         [Theory]
