@@ -22,8 +22,6 @@ namespace SYDALOR
                 
                 string Url = GetParametroValue("UrlEpharma");
 
-                HttpWebRequest req = (HttpWebRequest)
-                HttpWebRequest.Create(Url);
                 try
                 {
                     oSolicitacaoAutorizacaoResponse = new IntegraEpharmaSolicitacaoAutorizacaoResponse();
@@ -103,8 +101,11 @@ namespace SYDALOR
                             nsu.NSU = dtPedidItem.Rows[n]["pedidoEpharmaNSU"].ToString();
                             Venda.NSUHosts.Add(nsu);
 
-                            Venda.CodigoTerminal = log.Rows[0]["CodigoTerminal"].ToString();
-                            Venda.CodigoFarmacia = log.Rows[0]["CodigoFarmacia"].ToString();
+                            if (log.Rows.Count > 0)
+                            {
+                                Venda.CodigoTerminal = log.Rows[0]["CodigoTerminal"].ToString();
+                                Venda.CodigoFarmacia = log.Rows[0]["CodigoFarmacia"].ToString();
+                            }
                         }
                         
                         if(!string.IsNullOrEmpty(Medicamentos))
@@ -140,6 +141,8 @@ namespace SYDALOR
                         
                     for (int i1 = 0; i1 < Venda.NSUHosts.Count; i1++)
                     {
+                        HttpWebRequest req = (HttpWebRequest)
+                        HttpWebRequest.Create(Url);
                         string xmlcancelamento = @"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                                                    <soap:Header>
                                                       <web:Autenticacao>

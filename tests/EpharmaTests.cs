@@ -428,6 +428,14 @@ namespace SYDALOR.Tests
             Assert.Equal(p.PedidoId, r.pedidoId);
             Assert.Contains("<NSUHost>" + p.Nsu + "</NSUHost>", r.xmlEnvio);
             Assert.Contains("<CodigoTerminal>" + EpharmaApoio.Terminal + "</CodigoTerminal>", r.xmlEnvio);
+
+            // two authorizations and no log: each NSU is cancelled, with the caller's terminal and pharmacy
+            EpharmaApoio.AutorizarPedido(810092, EpharmaApoio.CartaoJoao, EpharmaApoio.EanInsulina, 1);
+            PedidoAutorizado segunda = EpharmaApoio.AutorizarPedido(810092, EpharmaApoio.CartaoJoao, EpharmaApoio.EanLosartana, 1);
+            Banco.Exec("DELETE FROM garroNoLogTransacao WHERE pedidoId = 810092");
+            r = new IntegraEpharma().CancelamentoAutorizacao(Banco.Login, Banco.Senha, new IntegraEpharmaVenda
+            { pedidoId = 810092, NumeroPedido = 810092, CodigoTerminal = EpharmaApoio.Terminal, CodigoFarmacia = EpharmaApoio.Farmacia });
+            Assert.Equal("Autorizacao NSU " + segunda.Nsu + " cancelada", r.Mensagem);
         }
 
         [Fact]
