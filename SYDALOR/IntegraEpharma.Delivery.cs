@@ -405,9 +405,9 @@ namespace SYDALOR
                                                    <soap:Header>
                                                       <web:Autenticacao>
                                                          <!--Optional:-->
-                                                         <web:nmLogin>" + Login + @"</web:nmLogin>
+                                                         <web:nmLogin>{5}</web:nmLogin>
                                                          <!--Optional:-->
-                                                         <web:senha>" + Senha + @"</web:senha>
+                                                         <web:senha>{6}</web:senha>
                                                          <!--Optional:-->
                                                          <web:nmServico>WsStream</web:nmServico>
                                                          <!--Optional:-->
@@ -427,14 +427,14 @@ namespace SYDALOR
                                                               </Arquivo>]]></web:xml> 
                                                       </web:Execute>
                                                    </soap:Body> 
-                                                  </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, arquivoPdf);
+                                                  </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, arquivoPdf, Login, Senha);
                 string xmlEnvioSemArquivo = string.Format(@"<soap:Envelope xmlns:soap='http://www.w3.org/2003/05/soap-envelope' xmlns:web='http://webservice.epharma.com.br/'>
                                                    <soap:Header>
                                                       <web:Autenticacao>
                                                          <!--Optional:-->
-                                                         <web:nmLogin>" + Login + @"</web:nmLogin>
+                                                         <web:nmLogin>{5}</web:nmLogin>
                                                          <!--Optional:-->
-                                                         <web:senha>" + Senha + @"</web:senha>
+                                                         <web:senha>{6}</web:senha>
                                                          <!--Optional:-->
                                                          <web:nmServico>WsStream</web:nmServico>
                                                          <!--Optional:-->
@@ -454,7 +454,7 @@ namespace SYDALOR
                                                               </Arquivo>]]></web:xml> 
                                                       </web:Execute>
                                                    </soap:Body> 
-                                                  </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, "");
+                                                  </soap:Envelope>", nPedido, cnpj, tipoPessoa, extencao, "", Login, Senha);
 
                 
                 UTF8Encoding encoding = new UTF8Encoding();

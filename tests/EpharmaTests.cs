@@ -293,7 +293,7 @@ namespace SYDALOR.Tests
             }
             else
             {
-                SYDALOR.Entity.Arquivo a = e.WSStream(Banco.Login, "errada", "5000102", EpharmaApoio.CnpjA, "COMPROVANTE", "pdf", "JVBERi0=");
+                SYDALOR.Entity.Arquivo a = e.WSStream(Banco.Login, "{errada}", "5000102", EpharmaApoio.CnpjA, "COMPROVANTE", "pdf", "JVBERi0=");
                 Assert.Null(a.Status);
                 Assert.Contains("soap:Fault", a.Mensagem);
                 Assert.Contains("Usuario ou senha invalidos para o servico WsStream", a.Mensagem);
