@@ -547,12 +547,12 @@ namespace SYDALOR
                 {
                     if (dt.Rows.Count > 0)
                     {
-                        oAtualizaPedido.Codigo = dt.Rows[0]["Codigo"].ToString();
-                        oAtualizaPedido.Mensagem = dt.Rows[0]["Mensagem"].ToString();
+                        AtualizaPedido.Codigo = dt.Rows[0]["Codigo"].ToString();
+                        AtualizaPedido.Mensagem = dt.Rows[0]["Mensagem"].ToString();
                     }
                 }
 
-                return oAtualizaPedido;
+                return AtualizaPedido;
             }
             catch (Exception ex)
             {

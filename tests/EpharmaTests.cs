@@ -215,6 +215,7 @@ namespace SYDALOR.Tests
 
             Assert.Equal("00", r.Codigo);
             Assert.Equal("Ocorrencia 42 - Pedido em separacao registrada no pedido 5000101", r.Mensagem);
+            Assert.Equal("5000101", r.NumeroPedido);   // the order sent, with its status
         }
 
         [Fact]
