@@ -302,7 +302,7 @@ namespace SYDALOR
                     Venda.TipoConvenio = "2";
                     Venda.NSUHosts = new List<NSUHosts>();
                     int notaCupom = int.Parse(Venda.InformacaoFiscal.DocumentoFiscalNFe.NumeroNota);
-                    int serieCupom = int.Parse(Venda.InformacaoFiscal.DocumentoFiscalNFe.SerieNota);
+                    int.TryParse(Venda.InformacaoFiscal.DocumentoFiscalNFe.SerieNota, out int serieCupom);
                     if (notaCupom.ToString().Length > 6)
                         notaCupom = int.Parse(notaCupom.ToString().Substring(0, 6));
                     Venda.NSUPos = "000001"; //temporario

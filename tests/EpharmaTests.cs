@@ -495,6 +495,7 @@ namespace SYDALOR.Tests
             IntegraEpharmaVenda venda = EpharmaApoio.VendaDo(semLog);
             venda.CodigoTerminal = EpharmaApoio.Terminal;
             venda.CodigoFarmacia = EpharmaApoio.Farmacia;
+            venda.InformacaoFiscal.DocumentoFiscalNFe.SerieNota = "";   // a coupon has no series
             r = new IntegraEpharma().VendaDeliveryCupom(Banco.Login, Banco.Senha, venda);
             Assert.Equal("00", r.CodigoResposta);
             Assert.Contains("<NSU>" + semLog.Nsu + "</NSU>", r.xmlEnvio);
