@@ -107,7 +107,7 @@ namespace SYDALOR
                       _comm.Parameters.AddWithValue("@quantidade", Util.GetDataValue(Quantidade)).DbType = DbType.Int32;
 
                       _conn.Open();
-                      _comm.ExecuteNonQuery();
+                      _ret = _comm.ExecuteNonQuery();
                   }
                   return _ret;
               }
@@ -529,7 +529,7 @@ FROM dbo.garroNoProduto kep   WITH (NOLOCK)  WHERE 1=1 {0} ",
                       _comm.Parameters.AddWithValue("@ChaveNF", Util.GetDataValue(ChaveNF)).DbType = DbType.String;
 
                       _conn.Open();
-                      _comm.ExecuteNonQuery();
+                      _ret = _comm.ExecuteNonQuery();
                   }
                   return _ret;
               }

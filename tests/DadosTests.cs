@@ -373,8 +373,8 @@ namespace SYDALOR.Tests
         public void PedidoItem_Incluir_ListarFiltro_e_Incluirchave()
         {
             var it = new PedidoItemData { pedidoId = 710901, Produto = "AMOXICILINA", Ean = "7891000710901", Termolabil = "S", Quantidade = 3 };
-            it.Incluir();
-            it.Incluirchave("35240571090100000000550010000710901000710901");
+            Assert.Equal(1, it.Incluir());   // the rows inserted
+            Assert.Equal(1, it.Incluirchave("35240571090100000000550010000710901000710901"));
 
             DataRow r = Dados.Uma(new PedidoItemData { pedidoId = 710901 }.ListarFiltro());
             Assert.Equal("AMOXICILINA", r["Produto"]);
