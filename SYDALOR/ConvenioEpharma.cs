@@ -112,7 +112,7 @@ namespace SYDALOR
                 if (!axD.open())
                     throw new Exception(axD.LastMessage);
                 string txtSql = string.Format(@"delete  FROM ksConvenioEpharma
-                                              where  {0} ", (estabelecimentoId > 0 ? "estabelecimentoId='" + estabelecimentoId.ToString() + "'" : string.Empty));
+                                              where 1=1 {0} ", (estabelecimentoId > 0 ? "AND estabelecimentoId='" + estabelecimentoId.ToString() + "'" : string.Empty));
                 if (!axD.executeNonQuery(txtSql, this))
                     throw new Exception(axD.LastMessage);
                 else

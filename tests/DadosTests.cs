@@ -570,6 +570,9 @@ namespace SYDALOR.Tests
             Assert.True(new ConvenioEpharma { estabelecimentoId = 7115 }.Deletar());
             Assert.Equal(0, new ConvenioEpharma { estabelecimentoId = 7115 }.ListarFiltro().Rows.Count);
             Assert.Equal(1, Dados.Conta(new ConvenioEpharma().ListarFiltro(), "CodigoConvenio = 711501"));
+
+            Assert.True(new ConvenioEpharma().Deletar());   // no establishment: every agreement
+            Assert.Equal(0, new ConvenioEpharma().ListarFiltro().Rows.Count);
         }
 
         [Fact]
@@ -708,14 +711,8 @@ namespace SYDALOR.Tests
         [Fact]
         public void Falhas_do_banco_chegam_ao_chamador_sem_gravar_nada()
         {
-            // DataBaseAccess.executeNonQuery false (a DELETE without its WHERE) becomes an exception with the server's message
-            new ConvenioEpharma().InsertBulkCopy(Dados.Convenios(7122, 712201), "ksConvenioEpharma");
-            Exception ex = Assert.ThrowsAny<Exception>(() => new ConvenioEpharma().Deletar());
-            Assert.False(string.IsNullOrEmpty(ex.Message));
-            Assert.Equal(1, new ConvenioEpharma { estabelecimentoId = 7122 }.ListarFiltro().Rows.Count);
-
             // a bulk load that fails part way is rolled back
-            ex = Assert.ThrowsAny<Exception>(() => new ConvenioEpharma().InsertBulkCopy(Dados.Convenios(7123, 712301, "nao numero"), "ksConvenioEpharma"));
+            Exception ex = Assert.ThrowsAny<Exception>(() => new ConvenioEpharma().InsertBulkCopy(Dados.Convenios(7123, 712301, "nao numero"), "ksConvenioEpharma"));
             Assert.NotNull(ex.InnerException);
             Assert.Equal(0, new ConvenioEpharma { estabelecimentoId = 7123 }.ListarFiltro().Rows.Count);
 
