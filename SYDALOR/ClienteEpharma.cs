@@ -351,8 +351,8 @@ namespace SYDALOR
                             WHERE	clienteId = @clienteId
                          ";
 
-                        this.clienteNomeAbreviado = string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, 3), this.clienteId.ToString().PadLeft(9, '0'));
-                        this.clienteNomeMatriz = string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, 3), this.clienteId.ToString().PadLeft(9, '0'));
+                        this.clienteNomeAbreviado = string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, Math.Min(3, this.clienteRazaoSocial.Length)), this.clienteId.ToString().PadLeft(9, '0'));
+                        this.clienteNomeMatriz = string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, Math.Min(3, this.clienteRazaoSocial.Length)), this.clienteId.ToString().PadLeft(9, '0'));
 
                         if (!db.executeNonQuery(_query2, this))
                             throw new Exception(db.LastMessage);
@@ -553,8 +553,8 @@ namespace SYDALOR
                          ";
                     _comm.Parameters.Clear();
                     _comm.Parameters.AddWithValue("@clienteId", this.clienteId).DbType = DbType.Int32;
-                    _comm.Parameters.AddWithValue("@clienteNomeAbreviado", string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, 3), this.clienteId.ToString().PadLeft(9, '0'))).DbType = DbType.String;
-                    _comm.Parameters.AddWithValue("@clienteNomeMatriz", string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, 3), this.clienteId.ToString().PadLeft(9, '0'))).DbType = DbType.String;
+                    _comm.Parameters.AddWithValue("@clienteNomeAbreviado", string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, Math.Min(3, this.clienteRazaoSocial.Length)), this.clienteId.ToString().PadLeft(9, '0'))).DbType = DbType.String;
+                    _comm.Parameters.AddWithValue("@clienteNomeMatriz", string.Format("{0}{1}", this.clienteRazaoSocial.Substring(0, Math.Min(3, this.clienteRazaoSocial.Length)), this.clienteId.ToString().PadLeft(9, '0'))).DbType = DbType.String;
 
                     try
                     {

@@ -454,6 +454,10 @@ namespace SYDALOR.Tests
             Assert.Equal(7100, Convert.ToInt32(r["medicoId"]));
             Assert.Equal(new DateTime(2010, 1, 2), Convert.ToDateTime(r["clienteRGDataEmissao"]));
             Assert.Equal(7, Convert.ToInt32(r["periodoAtraso"]));
+            ClienteEpharma curto = Dados.ClienteErp("71120000002");
+            curto.clienteRazaoSocial = "Jo";   // shorter than the short name's three letters
+            Assert.True(curto.IncluirCliente());
+            Assert.Equal("Jo" + curto.clienteId.ToString().PadLeft(9, '0'), Dados.Banco1(sql, curto.clienteId)["clienteNomeAbreviado"]);
 
             c.clienteRazaoSocial = "Maria Alterada";
             c.clienteRG = "654321";
