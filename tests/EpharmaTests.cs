@@ -524,18 +524,18 @@ namespace SYDALOR.Tests
         [Fact]
         public void Fechamento_DevolveOCupomDoDia()
         {
-            IntegraEpharmaFechamentoResponse r = new IntegraEpharma().Fechamento(Banco.Login, Banco.Senha, new IntegraEpharmaFechamento
+            var fechamento = new IntegraEpharmaFechamento
             {
                 CodigoProcessamento = "0", NSUPos = "7", CodigoControle = "000", CodigoRedePBMS = "009", VersaoLayout = "007",
                 CodigoTerminal = "5555", CodigoFarmacia = "555",
-            });
+            };
+            IntegraEpharmaFechamentoResponse r = new IntegraEpharma().Fechamento(Banco.Login, Banco.Senha, fechamento);
 
             Assert.Equal("00", r.CodigoResposta);
             Assert.Matches(@"^\d{6}$", r.NSUHost);
             Assert.StartsWith("FECHAMENTO TERMINAL 00005555 FARMACIA 000000000000555 DATA " + DateTime.Today.ToString("dd/MM/yyyy"), r.CupomImpresso);
             Assert.EndsWith("QTDE VENDAS 0 TOTAL R$ 0,00", r.CupomImpresso);
-            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => new IntegraEpharma().Fechamento(Banco.Login, Banco.Senha, new IntegraEpharmaFechamento
-            { CodigoProcessamento = "0", NSUPos = "8", CodigoControle = "000", CodigoRedePBMS = "009", VersaoLayout = "007", CodigoTerminal = "5555", CodigoFarmacia = "555" })));
+            Assert.True(EpharmaApoio.DuasVezesComUmaConexao(() => new IntegraEpharma().Fechamento(Banco.Login, Banco.Senha, fechamento)));
         }
 
         [Theory]
